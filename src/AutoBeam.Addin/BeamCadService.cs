@@ -32,7 +32,7 @@ namespace AutoBeam.Cad
                     throw new InvalidOperationException("路线文件不存在：" + options.IcdPath + "。如需使用无路线文件模式，请清空ICD路线文件路径，并确认CAD中心线图层和已有跨径线图层已填写。");
                 }
 
-                alignment = RouteAlignmentReader.Read(options.IcdPath, 1.0);
+                alignment = IcdAlignmentReader.Read(options.IcdPath, 1.0);
             }
 
             IReadOnlyList<BridgeInfo> bridges = BridgeExcelReader.Read(options.ExcelPath);
@@ -414,6 +414,47 @@ namespace AutoBeam.Cad
         {
             BlockTable table = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead);
             return (BlockTableRecord)tr.GetObject(table[BlockTableRecord.ModelSpace], OpenMode.ForWrite);
+        }
+
+        private static IReadOnlyList<ObjectId> ReadCurveIdsByLayer(Database db, Transaction tr, string layer)
+        {
+            List<ObjectId> ids = new List<ObjectId>();
+            foreach (ObjectId id in GetModelSpace(db, tr))
+            {
+                if (tr.GetObject(id, OpenMode.ForRead) is Curve curve && string.Equals(curve.Layer, layer, StringComparison.OrdinalIgnoreCase))
+                {
+                    ids.Add(id);
+                }
+            }
+
+            return ids;
+        }
+
+        private static IReadOnlyList<ObjectId> PromptCurveIds(Editor ed, Transaction tr, string message)
+        {
+            PromptSelectionResult result = ed.GetSelection(new PromptSelectionOptions { MessageForAdding = message });
+            if (result.Status != PromptStatus.OK || result.Value == null)
+            {
+                return Array.Empty<ObjectId>();
+            }
+
+            return result.Value.GetObjectIds()
+                .Where(id => tr.GetObject(id, OpenMode.ForRead) is Curve)
+                .ToArray();
+        }
+
+        private static void ClearOutputLayers(Database db, Transaction tr, IEnumerable<string> layers)
+        {
+            HashSet<string> names = new HashSet<string>(layers, StringComparer.OrdinalIgnoreCase);
+            foreach (ObjectId id in GetModelSpace(db, tr))
+            {
+                Entity entity = (Entity)tr.GetObject(id, OpenMode.ForRead);
+                if (names.Contains(entity.Layer))
+                {
+                    entity.UpgradeOpen();
+                    entity.Erase();
+                }
+            }
         }
 
         private static void EnsureLayers(Database db, Transaction tr, BeamRunOptions options)

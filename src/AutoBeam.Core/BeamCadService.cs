@@ -392,6 +392,20 @@ namespace AutoBeam.Cad
             }
         }
 
+        private static IReadOnlyList<double> CreateStationsFromBridgeTable(BridgeInfo bridge)
+        {
+            var spans = bridge.Spans;
+            var station = bridge.CenterStation - spans.Sum() / 2.0;
+            var stations = new List<double> { station };
+            foreach (var span in spans)
+            {
+                station += span;
+                stations.Add(station);
+            }
+
+            return stations;
+        }
+
         private static string FormatGeneratedRouteItems(BeamRunOptions options)
         {
             var items = new List<string>();

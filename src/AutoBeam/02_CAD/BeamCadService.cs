@@ -39,6 +39,285 @@ namespace AutoBeam.Cad
                 .ToArray();
         }
 
+        private static IReadOnlyList<ObjectId> SortSpanLines(
+            IReadOnlyList<ObjectId> spanLines,
+            Alignment alignment,
+            Transaction tr)
+        {
+            return spanLines
+                .OrderBy(id =>
+                {
+                    var spanLine = (Curve)tr.GetObject(id, OpenMode.ForRead);
+                    return GetStationOnAlignment(alignment, FindRouteOnSpanLine(spanLine, alignment) ?? GetCurveMidPoint(spanLine));
+                })
+                .ToArray();
+        }
+
+        private static BridgeLayoutResult CalculateLayoutFromCadSpanLines(
+            Alignment alignment,
+            BridgeInfo bridge,
+            IReadOnlyList<ObjectId> spanLines,
+            IReadOnlyList<ObjectId> centerCurves,
+            IReadOnlyList<ObjectId> leftEdges,
+            IReadOnlyList<ObjectId> rightEdges,
+            BeamLayoutOptions options,
+            Transaction tr)
+        {
+            var controls = CreateSpanLineControls(alignment, spanLines, centerCurves, leftEdges, rightEdges, tr)
+                .Select(x => x.Control)
+                .ToList();
+            var beams = CreateBeamLines(controls, options).ToList();
+            return new BridgeLayoutResult { ControlLines = controls, BeamLines = beams };
+        }
+
+        private static IReadOnlyList<SpanControlPair> CreateSpanControlPairsFromCadSpanLines(
+            Alignment alignment,
+            BridgeInfo bridge,
+            IReadOnlyList<ObjectId> spanLines,
+            IReadOnlyList<ObjectId> centerCurves,
+            IReadOnlyList<ObjectId> leftEdges,
+            IReadOnlyList<ObjectId> rightEdges,
+            Transaction tr,
+            List<string> logs)
+        {
+            var lines = CreateSpanLineControls(alignment, spanLines, centerCurves, leftEdges, rightEdges, tr);
+            logs.Add(lines.Count == bridge.Spans.Count + 1
+                ? string.Format("已读取跨径线{0}条，与桥梁表{1}孔一致。", lines.Count, bridge.Spans.Count)
+                : string.Format("已读取跨径线{0}条，桥梁表为{1}孔（应有{2}条跨径线），请核对跨径线图层。", lines.Count, bridge.Spans.Count, bridge.Spans.Count + 1));
+
+            var sides = lines
+                .Select(x => CreateSpanSideControls(x.SpanLine, x.Control, leftEdges, rightEdges, tr))
+                .ToArray();
+            var jogCount = sides.Count(x =>
+                x.SmallSide.LeftPoint.HasValue && x.LargeSide.LeftPoint.HasValue && x.SmallSide.LeftPoint.Value.DistanceTo(x.LargeSide.LeftPoint.Value) > 1e-6 ||
+                x.SmallSide.RightPoint.HasValue && x.LargeSide.RightPoint.HasValue && x.SmallSide.RightPoint.Value.DistanceTo(x.LargeSide.RightPoint.Value) > 1e-6);
+            if (jogCount > 0)
+            {
+                logs.Add(string.Format("墩位处边线断开或错台的跨径线{0}条：每孔起点取大桩号侧交点，终点取小桩号侧交点。", jogCount));
+            }
+
+            return Enumerable.Range(0, Math.Max(0, sides.Length - 1))
+                .Select(i => new SpanControlPair
+                {
+                    SpanIndex = i,
+                    Start = sides[i].LargeSide,
+                    End = sides[i + 1].SmallSide
+                })
+                .ToArray();
+        }
+
+        private static IReadOnlyList<SpanControlPair> CreateSpanControlPairsFromSharedControls(IReadOnlyList<SpanControlLine> controls, BridgeInfo bridge)
+        {
+            var spanCount = Math.Min(Math.Max(0, controls.Count - 1), bridge.Spans.Count);
+            return Enumerable.Range(0, spanCount)
+                .Select(i => new SpanControlPair { SpanIndex = i, Start = controls[i], End = controls[i + 1] })
+                .ToArray();
+        }
+
+        private static IReadOnlyList<(Curve SpanLine, SpanControlLine Control)> CreateSpanLineControls(
+            Alignment alignment,
+            IReadOnlyList<ObjectId> spanLines,
+            IReadOnlyList<ObjectId> centerCurves,
+            IReadOnlyList<ObjectId> leftEdges,
+            IReadOnlyList<ObjectId> rightEdges,
+            Transaction tr)
+        {
+            var lines = SortSpanLinesByCenterline(spanLines, centerCurves, alignment, tr)
+                .Select(id => (Curve)tr.GetObject(id, OpenMode.ForRead))
+                .Select(spanLine => (SpanLine: spanLine, Control: CreateSpanLineControl(alignment, spanLine, centerCurves, leftEdges, rightEdges, tr)))
+                .ToList();
+            if (lines.Count > 1 && lines[0].Control.Station > lines[lines.Count - 1].Control.Station)
+            {
+                lines.Reverse();
+            }
+
+            for (var i = 0; i < lines.Count; i++)
+            {
+                lines[i].Control.Index = i;
+            }
+
+            return lines;
+        }
+
+        private static SpanControlLine CreateSpanLineControl(
+            Alignment alignment,
+            Curve spanLine,
+            IReadOnlyList<ObjectId> centerCurves,
+            IReadOnlyList<ObjectId> leftEdges,
+            IReadOnlyList<ObjectId> rightEdges,
+            Transaction tr)
+        {
+            var center = FindCenterOnSpanLine(spanLine, centerCurves, tr)
+                ?? FindRouteOnSpanLine(spanLine, alignment)
+                ?? GetCurveMidPoint(spanLine);
+            var station = GetStationOnAlignment(alignment, center);
+            var routeTangent = alignment.Locate(station).Tangent.Normalize();
+            var tangent = GetRouteDirectionAtPoint(center, centerCurves, tr) ?? routeTangent;
+            if (tangent.Dot(routeTangent) < 0.0)
+            {
+                tangent = tangent * -1.0;
+            }
+
+            var widthDirection = tangent.Rotate(-Math.PI / 2.0).Normalize();
+            var direction = GetCurveDirection(spanLine, center);
+            if (direction.Dot(widthDirection) < 0.0)
+            {
+                direction = direction * -1.0;
+            }
+
+            var leftPoint = FindNearestPointOnCurveIntersection(spanLine, center, leftEdges, tr, false, direction)
+                ?? FindNearestIntersectionOnAxis(center, direction, leftEdges, tr, false);
+            var rightPoint = FindNearestPointOnCurveIntersection(spanLine, center, rightEdges, tr, true, direction)
+                ?? FindNearestIntersectionOnAxis(center, direction, rightEdges, tr, true);
+            return new SpanControlLine
+            {
+                Station = station,
+                Center = center,
+                Direction = direction,
+                WidthDirection = widthDirection,
+                LeftPoint = leftPoint,
+                RightPoint = rightPoint,
+                LeftWidth = ProjectWidth(center, leftPoint, widthDirection, isLeft: true),
+                RightWidth = ProjectWidth(center, rightPoint, widthDirection, isLeft: false)
+            };
+        }
+
+        private static SpanSideControls CreateSpanSideControls(
+            Curve spanLine,
+            SpanControlLine control,
+            IReadOnlyList<ObjectId> leftEdges,
+            IReadOnlyList<ObjectId> rightEdges,
+            Transaction tr)
+        {
+            var left = FindSideIntersectionCandidates(control, leftEdges, tr, isLeft: true);
+            var right = FindSideIntersectionCandidates(control, rightEdges, tr, isLeft: false);
+            return new SpanSideControls
+            {
+                SmallSide = CreateSideControl(control, PickSideCandidate(left, smallSide: true), PickSideCandidate(right, smallSide: true)),
+                LargeSide = CreateSideControl(control, PickSideCandidate(left, smallSide: false), PickSideCandidate(right, smallSide: false))
+            };
+        }
+
+        // 同一侧有多条边线与跨径线相交时，取延伸进该孔的边线；止于本墩的边线只属于一侧，优先于贯通边线。
+        private static SideIntersectionCandidate? PickSideCandidate(IReadOnlyList<SideIntersectionCandidate> candidates, bool smallSide)
+        {
+            return candidates
+                .Where(x => smallSide ? x.ContinuesSmall : x.ContinuesLarge)
+                .OrderBy(x => x.IsTwoWayContinuous ? 1 : 0)
+                .ThenBy(x => Math.Abs(x.Projection))
+                .FirstOrDefault();
+        }
+
+        private static SpanControlLine CreateSideControl(SpanControlLine control, SideIntersectionCandidate? left, SideIntersectionCandidate? right)
+        {
+            var leftPoint = left?.Point ?? control.LeftPoint;
+            var rightPoint = right?.Point ?? control.RightPoint;
+            return new SpanControlLine
+            {
+                Index = control.Index,
+                Station = control.Station,
+                Center = control.Center,
+                Direction = control.Direction,
+                WidthDirection = control.WidthDirection,
+                LeftPoint = leftPoint,
+                RightPoint = rightPoint,
+                LeftWidth = ProjectWidth(control.Center, leftPoint, control.WidthDirection, isLeft: true),
+                RightWidth = ProjectWidth(control.Center, rightPoint, control.WidthDirection, isLeft: false)
+            };
+        }
+
+        private static IReadOnlyList<SideIntersectionCandidate> FindSideIntersectionCandidates(
+            SpanControlLine control,
+            IReadOnlyList<ObjectId> edgeIds,
+            Transaction tr,
+            bool isLeft)
+        {
+            var axis = control.Direction.Normalize();
+            var stationNormal = axis.Rotate(Math.PI / 2.0);
+            using var probe = new Line(
+                new Point3d(control.Center.X - axis.X * 300.0, control.Center.Y - axis.Y * 300.0, 0.0),
+                new Point3d(control.Center.X + axis.X * 300.0, control.Center.Y + axis.Y * 300.0, 0.0));
+            var candidates = new List<SideIntersectionCandidate>();
+            foreach (var id in edgeIds)
+            {
+                if (tr.GetObject(id, OpenMode.ForRead) is not Curve edge)
+                {
+                    continue;
+                }
+
+                var intersections = new Point3dCollection();
+                probe.IntersectWith(edge, Intersect.ExtendThis, intersections, IntPtr.Zero, IntPtr.Zero);
+                foreach (Point3d p in intersections)
+                {
+                    var point = new Point2(p.X, p.Y);
+                    var projection = (point - control.Center).Dot(axis);
+                    if (isLeft ? projection > 1.0e-6 : projection < -1.0e-6)
+                    {
+                        continue;
+                    }
+
+                    var distance = GetDistanceOnCurve(edge, point);
+                    var length = GetCurveLengthSafe(edge);
+                    var before = edge.GetPointAtDist(Math.Max(0.0, distance - 0.5));
+                    var after = edge.GetPointAtDist(Math.Min(length, distance + 0.5));
+                    var sideBefore = (new Point2(before.X, before.Y) - point).Dot(stationNormal);
+                    var sideAfter = (new Point2(after.X, after.Y) - point).Dot(stationNormal);
+                    candidates.Add(new SideIntersectionCandidate
+                    {
+                        Point = point,
+                        Projection = projection,
+                        ContinuesSmall = sideBefore < -1.0e-6 || sideAfter < -1.0e-6,
+                        ContinuesLarge = sideBefore > 1.0e-6 || sideAfter > 1.0e-6
+                    });
+                }
+            }
+
+            return candidates;
+        }
+
+        private static Point2? FindRouteOnSpanLine(Curve spanLine, Alignment alignment)
+        {
+            var midPoint = GetCurveMidPoint(spanLine);
+            var axis = (new Point2(spanLine.EndPoint.X, spanLine.EndPoint.Y) - new Point2(spanLine.StartPoint.X, spanLine.StartPoint.Y)).Normalize();
+            var a = midPoint + axis * -300.0;
+            var b = midPoint + axis * 300.0;
+            Point2? result = null;
+            var best = double.MaxValue;
+            for (var i = 0; i < alignment.Samples.Count - 1; i++)
+            {
+                if (BridgeLayoutCalculator.TrySegmentIntersection(a, b, alignment.Samples[i].Point, alignment.Samples[i + 1].Point, out var point)
+                    && point.DistanceTo(midPoint) < best)
+                {
+                    best = point.DistanceTo(midPoint);
+                    result = point;
+                }
+            }
+
+            return result;
+        }
+
+        private static double GetStationOnAlignment(Alignment alignment, Point2 point)
+        {
+            var station = alignment.StartStation;
+            var best = double.MaxValue;
+            for (var i = 0; i < alignment.Samples.Count - 1; i++)
+            {
+                var a = alignment.Samples[i];
+                var b = alignment.Samples[i + 1];
+                var ab = b.Point - a.Point;
+                var lengthSquared = ab.Dot(ab);
+                var t = lengthSquared < 1e-12 ? 0.0 : Math.Max(0.0, Math.Min(1.0, (point - a.Point).Dot(ab) / lengthSquared));
+                var distance = (a.Point + ab * t).DistanceTo(point);
+                if (distance < best)
+                {
+                    best = distance;
+                    station = a.Station + (b.Station - a.Station) * t;
+                }
+            }
+
+            return station;
+        }
+
         private static Point2? FindCenterOnSpanLine(Curve spanLine, IReadOnlyList<ObjectId> centerCurves, Transaction tr)
         {
             var midPoint = GetCurveMidPoint(spanLine);
