@@ -1,0 +1,249 @@
+using System;
+using System.IO;
+using System.Linq;
+using AutoBeam.Cad;
+using Autodesk.AutoCAD.DatabaseServices;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace AutoBeam.Tests;
+
+/// <summary>
+/// The panel's jobs, each through BeamCadService.Run as the panel calls it (behind the licence check),
+/// on the straight 18.25 m road of <see cref="TestDrawing"/>: widths 9.125 + 9.125 at every span line;
+/// default beams give 6 beams a span at Y = ±7.5, ±4.5, ±1.5 (wet joint 0.6, cantilever 1.625).
+/// </summary>
+public class BeamCadServiceJobTests
+{
+    private static readonly double[] BeamYs = { 7.5, 4.5, 1.5, -1.5, -4.5, -7.5 };
+
+    private static bool Has(Line line, double x1, double y1, double x2, double y2)
+    {
+        const double tolerance = 1e-6;
+        return Math.Abs(line.StartPoint.X - x1) < tolerance && Math.Abs(line.StartPoint.Y - y1) < tolerance
+            && Math.Abs(line.EndPoint.X - x2) < tolerance && Math.Abs(line.EndPoint.Y - y2) < tolerance;
+    }
+
+    [Fact]
+    public void GetLayerNames_lists_the_drawing_layers_in_order()
+    {
+        using var drawing = new TestDrawing();
+
+        var names = BeamCadService.GetLayerNames();
+
+        Assert.Equal(new[] { "0", TestDrawing.CenterLayer, TestDrawing.LeftLayer, TestDrawing.RightLayer, TestDrawing.SpanLayer }.OrderBy(x => x), names);
+    }
+
+    [Fact]
+    public void DrawRoute_from_icd_draws_route_station_ticks_and_table_span_lines()
+    {
+        using var drawing = new TestDrawing();
+
+        BeamCadService.Run(drawing.Options(BeamAction.DrawRoute)).ToList();
+
+        var route = Assert.Single(drawing.Entities(TestDrawing.OutputLayer("路线核查")).OfType<Polyline>());
+        Assert.Equal(200.0, route.GetDistanceAtParameter(route.EndParam), 6);
+        var ticks = drawing.Lines(TestDrawing.OutputLayer("桩号核查"));
+        Assert.Equal(11, ticks.Count);
+        Assert.Contains(ticks, x => Has(x, 60, 4, 60, -4));
+        Assert.Contains("K0+200.000", drawing.Texts(TestDrawing.OutputLayer("桩号核查")));
+        var spans = drawing.Lines(TestDrawing.OutputLayer("表格跨径线核查"));
+        Assert.Equal(TestDrawing.SpanStations.Length, spans.Count);
+        Assert.All(TestDrawing.SpanStations, x => Assert.Contains(spans, line => Has(line, x, 15, x, -15)));
+    }
+
+    [Fact]
+    public void CalculateWidth_draws_control_lines_widths_pier_numbers_and_table()
+    {
+        using var drawing = new TestDrawing();
+
+        var logs = BeamCadService.Run(drawing.Options(BeamAction.CalculateWidth)).ToList();
+
+        Assert.Equal(5, logs.Count(x => x.Contains("左正宽=9.125  右正宽=9.125  总正宽=18.250")));
+        Assert.Equal(5, drawing.Lines(TestDrawing.OutputLayer("桥宽控制线")).Count);
+        Assert.Contains("2 K0+100.000 正宽=18.25 斜宽=18.25", drawing.Texts(TestDrawing.OutputLayer("桥宽标注")));
+        Assert.Equal(5, drawing.Entities(TestDrawing.OutputLayer("墩号圆圈")).OfType<Circle>().Count());
+        Assert.Equal(new[] { "0", "1", "2", "3", "4" }, drawing.Texts(TestDrawing.OutputLayer("墩号文字")));
+        Assert.Contains(drawing.Texts(TestDrawing.OutputLayer("桥宽表")), x => x.Contains("K0+150.000") && x.Contains("18.250"));
+    }
+
+    [Fact]
+    public void AnnotateSpanWidths_writes_only_width_texts_at_each_span_line()
+    {
+        using var drawing = new TestDrawing();
+        var options = drawing.Options(BeamAction.AnnotateSpanWidths);
+        options.DrawWidthSpanLines = false;
+        options.DrawPierNumbers = false;
+
+        BeamCadService.Run(options).ToList();
+
+        var texts = drawing.Entities(TestDrawing.OutputLayer("桥宽标注")).OfType<DBText>().ToList();
+        Assert.Equal(TestDrawing.SpanStations, texts.Select(x => x.Position.X));
+        Assert.All(texts, x => Assert.Contains("正宽=18.25", x.TextString));
+        Assert.Empty(drawing.Entities(TestDrawing.OutputLayer("桥宽控制线")));
+        Assert.Empty(drawing.Entities(TestDrawing.OutputLayer("墩号圆圈")));
+    }
+
+    [Fact]
+    public void DrawBeams_draws_beam_lines_and_writes_the_workbook_that_is_read_back()
+    {
+        using var drawing = new TestDrawing();
+
+        var logs = BeamCadService.Run(drawing.Options(BeamAction.DrawBeams)).ToList();
+
+        var beams = drawing.Lines(TestDrawing.OutputLayer("梁线"));
+        Assert.Equal(24, beams.Count);
+        Assert.All(BeamYs, y => Assert.Contains(beams, x => Has(x, 100, y, 125, y)));
+        Assert.Contains(logs, x => x.StartsWith("布梁第4孔 起点K0+125.000 总宽=18.250 梁片数=6 平均湿接缝=0.600 左边梁悬臂起长=1.625"));
+        var read = BeamParameterWorkbookWriter.ReadBeamLayoutSpansWithDiagnostics(drawing.ExportExcelPath);
+        Assert.Equal(4, read.Spans.Count);
+        var span = read.Spans[1];
+        Assert.Equal(6, span.BeamCount);
+        Assert.Equal(0.6, span.StartWetJoint, 3);
+        Assert.Equal(75.0, span.StartLeftBeam.X, 3);
+        Assert.Equal(7.5, span.StartLeftBeam.Y, 3);
+        Assert.Equal(-7.5, span.EndRightBeam.Y, 3);
+    }
+
+    [Fact]
+    public void DrawCantileverLines_draws_Xb1_to_Xb11_from_edge_beams_to_road_edges()
+    {
+        using var drawing = new TestDrawing();
+
+        BeamCadService.Run(drawing.Options(BeamAction.DrawCantileverLines)).ToList();
+
+        var lines = drawing.Lines(TestDrawing.OutputLayer("悬臂控制"));
+        Assert.Equal(4 * 11 * 2, lines.Count);
+        Assert.Contains(lines, x => Has(x, 52.5, 7.5, 52.5, 9.125));
+        Assert.Contains(lines, x => Has(x, 150, -7.5, 150, -9.125));
+        var texts = drawing.Texts(TestDrawing.OutputLayer("悬臂控制"));
+        Assert.Contains("左Xb11=1.625", texts);
+        Assert.Contains("右Xb1=1.625", texts);
+    }
+
+    [Fact]
+    public void RefreshCantileverLines_measures_to_the_widened_edge_where_it_is_hit()
+    {
+        using var drawing = new TestDrawing();
+        drawing.AddLine(TestDrawing.OutputLayer("加宽桥梁边线"), 50, 10, 75, 10);
+
+        BeamCadService.Run(drawing.Options(BeamAction.RefreshCantileverLines)).ToList();
+
+        var lines = drawing.Lines(TestDrawing.OutputLayer("悬臂控制"));
+        Assert.Contains(lines, x => Has(x, 60, 7.5, 60, 10));
+        Assert.Contains(lines, x => Has(x, 60, -7.5, 60, -9.125));
+        Assert.Contains(lines, x => Has(x, 85, 7.5, 85, 9.125));
+    }
+
+    [Fact]
+    public void DrawWidenedBridgeEdges_moves_edges_out_by_the_missing_cantilever()
+    {
+        using var drawing = new TestDrawing();
+        var options = drawing.Options(BeamAction.DrawWidenedBridgeEdges);
+        options.StandardBeamMinCantilever = 2.0;
+
+        var logs = BeamCadService.Run(options).ToList();
+
+        var lines = drawing.Lines(TestDrawing.OutputLayer("加宽桥梁边线"));
+        Assert.Contains(lines, x => Has(x, 50, 9.5, 75, 9.5));
+        Assert.Contains(lines, x => Has(x, 125, -9.5, 150, -9.5));
+        Assert.Contains(lines, x => Has(x, 75, 9.125, 75, 9.5));
+        Assert.Contains(logs, x => x.StartsWith("第1孔 左侧 悬臂不足：起点1.625m、终点1.625m，控制2.000m，起点加宽0.375m") && x.Contains("加宽面积9.375㎡"));
+    }
+
+    [Fact]
+    public void ExportBridgeAreaExcel_draws_closed_boundaries_and_writes_their_areas()
+    {
+        using var drawing = new TestDrawing();
+
+        BeamCadService.Run(drawing.Options(BeamAction.ExportBridgeAreaExcel)).ToList();
+
+        var boundaries = drawing.Entities(TestDrawing.OutputLayer("桥梁面积闭合线")).OfType<Polyline>().ToList();
+        Assert.Equal(8, boundaries.Count);
+        Assert.All(boundaries, x => Assert.True(x.Closed));
+        var sheet = Assert.Single(BridgeExcelReader.ReadSheetValues(drawing.ExportExcelPath, "桥梁面积"));
+        var header = sheet.Rows[1].ToList();
+        var rows = sheet.Rows.Skip(2).Where(x => x.Count > 0 && x[0] == "测试桥").ToList();
+        Assert.Equal(8, rows.Count);
+        Assert.All(rows, x => Assert.Equal(25 * 9.125, double.Parse(x[header.IndexOf("闭合线面积(㎡)")]), 6));
+    }
+
+    [Fact]
+    public void CorrectBeams_keeps_the_beams_of_the_correction_workbook_after_the_edges_move()
+    {
+        using var drawing = new TestDrawing();
+        BeamCadService.Run(drawing.Options(BeamAction.DrawBeams)).ToList();
+        drawing.Erase(drawing.LeftIds.Concat(drawing.RightIds));
+        drawing.AddLine(TestDrawing.LeftLayer, 0, 10.625, 200, 10.625);
+        drawing.AddLine(TestDrawing.RightLayer, 0, -10.625, 200, -10.625);
+        var options = drawing.Options(BeamAction.CorrectBeams);
+        options.CorrectionExcelPath = drawing.ExportExcelPath;
+        options.ExportExcelPath = Path.Combine(drawing.Folder, "修正后.xlsx");
+
+        var logs = BeamCadService.Run(options).ToList();
+
+        var beams = drawing.Lines(TestDrawing.OutputLayer("梁线"));
+        Assert.Equal(24, beams.Count);
+        Assert.All(BeamYs, y => Assert.Contains(beams, x => Has(x, 50, y, 75, y)));
+        Assert.Contains(logs, x => x.StartsWith("修正布梁第1孔 起点K0+050.000 梁片数=6 平均湿接缝=0.600 左边梁悬臂起长=3.125"));
+        Assert.Equal(4, BeamParameterWorkbookWriter.ReadBeamLayoutSpans(options.ExportExcelPath).Count);
+    }
+
+    [Fact]
+    public void Manual_selection_uses_the_queued_picks_instead_of_the_layers()
+    {
+        using var drawing = new TestDrawing();
+        var options = drawing.Options(BeamAction.CalculateWidth);
+        options.UseLayerSelection = false;
+        options.LeftLayerName = options.RightLayerName = options.SpanLayerName = "无此图层";
+        drawing.Document.Editor.QueueSelection(drawing.LeftIds.ToArray());
+        drawing.Document.Editor.QueueSelection(drawing.RightIds.ToArray());
+        drawing.Document.Editor.QueueSelection(drawing.SpanIds.ToArray());
+
+        var logs = BeamCadService.Run(options).ToList();
+
+        Assert.Equal(5, logs.Count(x => x.Contains("左正宽=9.125  右正宽=9.125")));
+    }
+
+    [Fact]
+    public void No_route_file_builds_stations_from_the_cad_centre_line_and_span_lines()
+    {
+        using var drawing = new TestDrawing();
+        var options = drawing.Options(BeamAction.CalculateWidth);
+        options.IcdPath = string.Empty;
+
+        var logs = BeamCadService.Run(options).ToList();
+
+        Assert.Contains(logs, x => x.StartsWith("无路线文件模式"));
+        Assert.Contains(logs, x => x.StartsWith(" 0  K0+050.000") && x.Contains("总正宽=18.250"));
+        Assert.Contains(logs, x => x.StartsWith(" 4  K0+150.000") && x.Contains("总正宽=18.250"));
+    }
+
+    [Fact]
+    public void Missing_left_edge_layer_ends_in_its_message()
+    {
+        using var drawing = new TestDrawing();
+        var options = drawing.Options(BeamAction.CalculateWidth);
+        options.LeftLayerName = "无此图层";
+
+        var error = Assert.Throws<InvalidOperationException>(() => BeamCadService.Run(options).ToList());
+
+        Assert.StartsWith("未找到左边线图层：无此图层", error.Message);
+    }
+
+    [Fact]
+    public void Span_starts_and_ends_take_the_edge_that_runs_into_that_span_at_a_jogging_pier()
+    {
+        using var drawing = new TestDrawing();
+        drawing.Erase(drawing.RightIds);
+        drawing.AddLine(TestDrawing.RightLayer, 0, -9.125, 100, -9.125);
+        drawing.AddLine(TestDrawing.RightLayer, 100, -12.125, 200, -12.125);
+
+        BeamCadService.Run(drawing.Options(BeamAction.DrawBeams)).ToList();
+
+        var beams = drawing.Lines(TestDrawing.OutputLayer("梁线"));
+        Assert.Contains(beams, x => Has(x, 75, -7.5, 100, -7.5));
+        Assert.Contains(beams, x => Has(x, 100, -10.5, 125, -10.5));
+    }
+}
