@@ -88,14 +88,6 @@ namespace AutoBeam.Cad
             var sides = lines
                 .Select(x => CreateSpanSideControls(x.SpanLine, x.Control, leftEdges, rightEdges, tr))
                 .ToArray();
-            var jogCount = sides.Count(x =>
-                x.SmallSide.LeftPoint.HasValue && x.LargeSide.LeftPoint.HasValue && x.SmallSide.LeftPoint.Value.DistanceTo(x.LargeSide.LeftPoint.Value) > 1e-6 ||
-                x.SmallSide.RightPoint.HasValue && x.LargeSide.RightPoint.HasValue && x.SmallSide.RightPoint.Value.DistanceTo(x.LargeSide.RightPoint.Value) > 1e-6);
-            if (jogCount > 0)
-            {
-                logs.Add(string.Format("墩位处边线断开或错台的跨径线{0}条：每孔起点取大桩号侧交点，终点取小桩号侧交点。", jogCount));
-            }
-
             return Enumerable.Range(0, Math.Max(0, sides.Length - 1))
                 .Select(i => new SpanControlPair
                 {
