@@ -373,7 +373,7 @@ namespace AutoBeam.Cad
                 return "--";
             }
 
-            double value = end && values.Count > 1 ? values[1] : values[0];
+            double value = end && values.Count > 1 ? values[values.Count - 1] : values[0];
             return value.ToString("F3", CultureInfo.InvariantCulture);
         }
 

@@ -247,6 +247,7 @@ namespace AutoBeam.Cad
                     station = stations[index - 1];
                     var unused = stations[index];
                 }
+                rows[index].Station = station;
                 
                 var layout = index < layoutPlan.SpanLayouts.Count ? layoutPlan.SpanLayouts[index] : null;
                 if (layout == null)

@@ -107,6 +107,19 @@ public class BeamCadServiceJobTests
     }
 
     [Fact]
+    public void DrawBeams_log_names_the_span_start_station_and_Xb11_as_the_end_cantilever_on_a_widening_road()
+    {
+        using var drawing = new TestDrawing();
+        drawing.Erase(drawing.LeftIds);
+        drawing.AddLine(TestDrawing.LeftLayer, 0, 9.125, 200, 13.125);
+
+        var logs = BeamCadService.Run(drawing.Options(BeamAction.DrawBeams)).ToList();
+
+        Assert.Contains(logs, x => x.StartsWith("布梁第2孔 起点K0+075.000 总宽=20.250 梁片数=7")
+            && x.Contains("左边梁悬臂起长=1.475 终长=1.625 右边梁悬臂起长=1.475 终长=1.625"));
+    }
+
+    [Fact]
     public void DrawCantileverLines_draws_Xb1_to_Xb11_from_edge_beams_to_road_edges()
     {
         using var drawing = new TestDrawing();
@@ -218,6 +231,21 @@ public class BeamCadServiceJobTests
         Assert.Contains(logs, x => x.StartsWith("无路线文件模式"));
         Assert.Contains(logs, x => x.StartsWith(" 0  K0+050.000") && x.Contains("总正宽=18.250"));
         Assert.Contains(logs, x => x.StartsWith(" 4  K0+150.000") && x.Contains("总正宽=18.250"));
+    }
+
+    [Fact]
+    public void No_route_file_keeps_the_span_line_stations_when_the_span_count_is_odd()
+    {
+        using var drawing = new TestDrawing();
+        drawing.Erase(drawing.SpanIds.Skip(4));
+        TestDrawing.WriteXlsx(drawing.ExcelPath, ("桥梁信息", new[] { new[] { "桥名", "中心桩号", "跨径组合", "斜交角度" }, new[] { "测试桥", "87.5", "3x25", "90" } }));
+        var options = drawing.Options(BeamAction.CalculateWidth);
+        options.IcdPath = string.Empty;
+
+        var logs = BeamCadService.Run(options).ToList();
+
+        Assert.Contains(logs, x => x.StartsWith(" 0  K0+050.000"));
+        Assert.Contains(logs, x => x.StartsWith(" 3  K0+125.000"));
     }
 
     [Fact]
