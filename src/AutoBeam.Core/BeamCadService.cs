@@ -20,7 +20,7 @@ namespace AutoBeam.Cad
                 .OrderByDescending(GetCurveLengthSafe)
                 .First();
             var routeMid = GetCurveMidPoint(curve);
-            var centerStation = bridge.CenterStation;
+            var sampleStation = bridge.CenterStation;
             if (spanLines.Count > 0)
             {
                 var sortedSpans = SortSpanLinesByCenterline(spanLines, centerCurves, new Alignment(new[]
@@ -29,14 +29,14 @@ namespace AutoBeam.Cad
                     new AlignmentSample(1, new Point2(routeMid.X + 1, routeMid.Y))
                 }, null), tr);
                 var spanIndex = Math.Min(sortedSpans.Count - 1, Math.Max(0, bridge.Spans.Count / 2));
-                centerStation = CreateStationsFromBridgeTable(bridge)[spanIndex];
+                sampleStation = CreateStationsFromBridgeTable(bridge)[spanIndex];
                 var sampleSpan = (Curve)tr.GetObject(sortedSpans[spanIndex], OpenMode.ForRead);
                 routeMid = FindCenterOnSpanLine(sampleSpan, centerCurves, tr) ?? GetCurveMidPoint(sampleSpan);
             }
 
             var param = curve.GetParameterAtPoint(curve.GetClosestPointTo(new Point3d(routeMid.X, routeMid.Y, 0), false));
             var currentDistance = curve.GetDistanceAtParameter(param);
-            var stationOffset = centerStation - currentDistance;
+            var stationOffset = sampleStation - currentDistance;
             return new CadRouteContext(curve, stationOffset);
         }
 
