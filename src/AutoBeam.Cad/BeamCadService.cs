@@ -94,8 +94,8 @@ namespace AutoBeam.Cad
                 correction.StartAdjustment.HasValue || !correction.EndAdjustment.HasValue ? (layout.StartWetJoint + layout.EndWetJoint) / 2.0 :
                 layout.EndWetJoint;
                 
-            var outLimit = layout.StartWetJoint < options.WetJointMin - 1E-9 || layout.StartWetJoint > options.WetJointMax + 1E-9 ||
-                layout.EndWetJoint < options.WetJointMin - 1E-9 || layout.EndWetJoint > options.WetJointMax + 1E-9;
+            var outLimit = layout.StartWetJoint < options.GetWetJointMin(correction.SpanIndex, true) - 1E-9 || layout.StartWetJoint > options.GetWetJointMax(correction.SpanIndex, true) + 1E-9 ||
+                layout.EndWetJoint < options.GetWetJointMin(correction.SpanIndex, false) - 1E-9 || layout.EndWetJoint > options.GetWetJointMax(correction.SpanIndex, false) + 1E-9;
                 
             return new CantileverCorrectionResult
             {

@@ -1413,7 +1413,7 @@ namespace AutoBeam.Cad
             Dictionary<string, string> cells = doc.Descendants(MainNs + "c")
                 .ToDictionary(
                     x => x.Attribute("r")?.Value ?? string.Empty,
-                    x => ReadCellValue(x).Value);
+                    x => ReadCellValue(x, Array.Empty<string>()).Value);
 
             for (int row = 3; row <= 10000; row++)
             {
@@ -1671,8 +1671,8 @@ namespace AutoBeam.Cad
                 row.IsValid ? I(row.BeamCount) : T("--"),
                 D3(control.Center.X),
                 D3(control.Center.Y),
-                D3(CalculateSideAdjustment(row, options, isStart)),
-                D3(CalculateSideAdjustment(row, options, !isStart)),
+                D3(CalculateSideAdjustment(row, options, true)),
+                D3(CalculateSideAdjustment(row, options, false)),
                 layout == null ? T(string.Empty) : D3(isStart ? layout.StartWetJoint : layout.EndWetJoint),
                 leftBeam.HasValue ? D3(leftBeam.Value.X) : T(string.Empty),
                 leftBeam.HasValue ? D3(leftBeam.Value.Y) : T(string.Empty),
@@ -2632,7 +2632,7 @@ namespace AutoBeam.Cad
 
                 data[new CellOffset(
                     rowOffset: row - 1,
-                    columnOffset: columnIndex - markerColumnIndex)] = isFormula ? F(value) : T(value);
+                    columnOffset: columnIndex - markerColumnIndex)] = isFormula ? F(value) : cell.Attribute("t") == null && double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out double number) ? D3(number) : T(value);
             }
 
             return data.Count > 0 ? new PreservedSheetRegion(data) : null;
@@ -2671,18 +2671,13 @@ namespace AutoBeam.Cad
 
                 data[new CellOffset(
                     rowOffset: row - 1,
-                    columnOffset: columnIndex - startColumn)] = isFormula ? F(value) : T(value);
+                    columnOffset: columnIndex - startColumn)] = isFormula ? F(value) : cell.Attribute("t") == null && double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out double number) ? D3(number) : T(value);
             }
 
             return data.Count > 0 ? new PreservedSheetRegion(data) : null;
         }
 
         private static (string? Value, bool IsFormula) ReadCellValue(XElement cell)
-            => ReadCellValue(cell, Array.Empty<string>());
-
-        private static (string? Value, bool IsFormula) ReadCellValue(
-            XElement cell,
-            IReadOnlyList<string> sharedStrings)
         {
             string? formula = cell.Element(MainNs + "f")?.Value;
             if (formula != null)
@@ -2690,6 +2685,13 @@ namespace AutoBeam.Cad
                 return (formula, true);
             }
 
+            return ReadCellValue(cell, Array.Empty<string>());
+        }
+
+        private static (string? Value, bool IsFormula) ReadCellValue(
+            XElement cell,
+            IReadOnlyList<string> sharedStrings)
+        {
             string? inlineText = cell.Element(MainNs + "is")?.Descendants(MainNs + "t")
                 .Aggregate(string.Empty, (current, x) => current + (x.Value ?? string.Empty));
             if (inlineText != null)

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Xml.Linq;
 using AutoBeam.Cad;
 using Autodesk.AutoCAD.DatabaseServices;
 using Xunit;
@@ -117,6 +118,89 @@ public class BeamCadServiceJobTests
 
         Assert.Contains(logs, x => x.StartsWith("布梁第2孔 起点K0+075.000 总宽=20.250 梁片数=7")
             && x.Contains("左边梁悬臂起长=1.475 终长=1.625 右边梁悬臂起长=1.475 终长=1.625"));
+        // 布梁 sheet: both rows of span 2 give the start pier's adjustment under 起点墩调整量 (L) and the end pier's under 终点墩调整量 (M).
+        var span2 = Assert.Single(BridgeExcelReader.ReadSheetValues(drawing.ExportExcelPath, "布梁")).Rows.Where(x => x.Count > 12 && x[3] == "2").ToList();
+        Assert.Equal(2, span2.Count);
+        Assert.All(span2, x => Assert.Equal((-0.15, 0.0), (Math.Round(double.Parse(x[11]), 3), Math.Round(double.Parse(x[12]), 3))));
+    }
+
+    [Fact]
+    public void DrawBeams_writes_the_workbook_again_with_the_kept_review_columns_as_numbers()
+    {
+        using var drawing = new TestDrawing();
+        var options = drawing.Options(BeamAction.DrawBeams);
+        options.WriteReviewColumnContent = true;
+        BeamCadService.Run(options).ToList();
+
+        BeamCadService.Run(drawing.Options(BeamAction.DrawBeams)).ToList();
+
+        TestDrawing.EditSheet(drawing.ExportExcelPath, "悬臂参数表", cells =>
+        {
+            var maxCantilevers = cells.Values.Where(x => x.Value == "1.8").ToList();
+            Assert.Equal(8, maxCantilevers.Count);
+            Assert.All(maxCantilevers, x => Assert.Null(x.Attribute("t")));
+        });
+    }
+
+    [Fact]
+    public void DrawBeams_judges_an_Excel_cantilever_correction_by_the_span_s_own_wet_joint_limits()
+    {
+        using var drawing = new TestDrawing();
+        TestDrawing.WriteXlsx(drawing.ExportExcelPath,
+            ("悬臂修正", new[] { new[] { "悬臂修正" }, new[] { "", "桥名", "联号", "孔号", "边梁", "", "", "", "", "", "起点修正", "终点修正" }, new[] { "", "测试桥", "1", "1", "左边梁", "", "", "", "", "", "0.3", "" } }),
+            SpanOneStartWetJointLimits("0.6", "0.8"));
+
+        var logs = BeamCadService.Run(drawing.Options(BeamAction.DrawBeams)).ToList();
+
+        // K=0.3 narrows span 1's start wet joint to 0.540: within the panel's 0.4~0.8, below this side's 0.6.
+        Assert.Contains(logs, x => x.StartsWith("布梁第1孔") && x.Contains("起点缝0.540") && x.EndsWith("已按Excel悬臂修正K/L列调整梁位，起点湿接缝小于最小值"));
+    }
+
+    private static (string Name, string[][] Rows) SpanOneStartWetJointLimits(string min, string max) => ("湿接缝修正", new[]
+    {
+        new[] { "湿接缝修正" },
+        new[] { "", "桥名", "联号", "孔号", "墩台号", "桩号侧", "最小(m)", "最大(m)" },
+        new[] { "", "测试桥", "1", "1", "0", "小桩号侧", min, max }
+    });
+
+    private static void WriteOneSimplySupportedUnit(TestDrawing drawing) => TestDrawing.WriteXlsx(drawing.ExcelPath,
+        ("桥梁信息", new[] { new[] { "桥名", "中心桩号", "跨径组合", "斜交角度" }, new[] { "测试桥", "100", "4x25", "90" } }),
+        ("上部分联", new[] { new[] { "联号", "桥名", "单联规格", "结构形式" }, new[] { "1", "测试桥", "4x25", "简支T梁" } }));
+
+    [Fact]
+    public void Special_layout_stops_at_a_span_that_it_cannot_lay_from_its_neighbour()
+    {
+        using var drawing = new TestDrawing();
+        WriteOneSimplySupportedUnit(drawing);
+        drawing.Erase(drawing.LeftIds.Concat(drawing.RightIds));
+        drawing.AddLine(TestDrawing.LeftLayer, 0, 9.125, 100, 9.125);
+        drawing.AddLine(TestDrawing.LeftLayer, 100, 1.5, 200, 1.5);
+        drawing.AddLine(TestDrawing.RightLayer, 0, -9.125, 100, -9.125);
+        drawing.AddLine(TestDrawing.RightLayer, 100, -1.5, 200, -1.5);
+        var options = drawing.Options(BeamAction.DrawBeams);
+        options.EnableSpecialBeamLayout = true;
+
+        var logs = BeamCadService.Run(options).ToList();
+
+        // Spans 3 and 4 are 3 m wide: span 2's beams would stand outside them, so both stay without beams.
+        Assert.Equal(12, drawing.Lines(TestDrawing.OutputLayer("梁线")).Count);
+        Assert.Contains(logs, x => x.StartsWith("布梁第4孔 起点K0+125.000 总宽=3.000 梁片数=--"));
+    }
+
+    [Fact]
+    public void Special_layout_from_the_next_span_holds_the_start_side_to_its_own_wet_joint_limits()
+    {
+        using var drawing = new TestDrawing();
+        WriteOneSimplySupportedUnit(drawing);
+        TestDrawing.WriteXlsx(drawing.ExportExcelPath, SpanOneStartWetJointLimits("0.9", "1.0"));
+        var options = drawing.Options(BeamAction.DrawBeams);
+        options.EnableSpecialBeamLayout = true;
+
+        var logs = BeamCadService.Run(options).ToList();
+
+        // Span 2's 0.6 m joints suit span 1's end but not its start (0.9~1.0), which is widened to 1.0 m.
+        Assert.Contains(logs, x => x.StartsWith("布梁第1孔") && x.Contains("起点缝1.000 终点缝0.600 特殊布梁，湿接缝按最大值控制"));
+        Assert.Contains(drawing.Lines(TestDrawing.OutputLayer("梁线")), x => Has(x, 50, 8.5, 75, 7.5));
     }
 
     [Fact]
@@ -183,6 +267,27 @@ public class BeamCadServiceJobTests
     }
 
     [Fact]
+    public void ExportBridgeAreaExcel_follows_an_edge_drawn_as_several_curves_either_way()
+    {
+        using var drawing = new TestDrawing();
+        drawing.Erase(drawing.LeftIds.Concat(drawing.RightIds));
+        // Both edges step out by 1 m from X = 62 to 70, each drawn as three lines: the left one against the stations, the right one along them.
+        drawing.AddLine(TestDrawing.LeftLayer, 62, 9.125, 0, 9.125);
+        drawing.AddLine(TestDrawing.LeftLayer, 70, 10.125, 62, 9.125);
+        drawing.AddLine(TestDrawing.LeftLayer, 200, 10.125, 70, 10.125);
+        drawing.AddLine(TestDrawing.RightLayer, 0, -9.125, 62, -9.125);
+        drawing.AddLine(TestDrawing.RightLayer, 62, -9.125, 70, -10.125);
+        drawing.AddLine(TestDrawing.RightLayer, 70, -10.125, 200, -10.125);
+
+        BeamCadService.Run(drawing.Options(BeamAction.ExportBridgeAreaExcel)).ToList();
+
+        var sheet = Assert.Single(BridgeExcelReader.ReadSheetValues(drawing.ExportExcelPath, "桥梁面积"));
+        var area = sheet.Rows[1].ToList().IndexOf("闭合线面积(㎡)");
+        var span1 = sheet.Rows.Skip(2).Where(x => x.Count > area && x[2] == "1").Select(x => Math.Round(double.Parse(x[area]), 6));
+        Assert.Equal(new[] { 12 * 9.125 + 8 * 9.625 + 5 * 10.125, 12 * 9.125 + 8 * 9.625 + 5 * 10.125 }, span1);
+    }
+
+    [Fact]
     public void CorrectBeams_keeps_the_beams_of_the_correction_workbook_after_the_edges_move()
     {
         using var drawing = new TestDrawing();
@@ -193,6 +298,8 @@ public class BeamCadServiceJobTests
         var options = drawing.Options(BeamAction.CorrectBeams);
         options.CorrectionExcelPath = drawing.ExportExcelPath;
         options.ExportExcelPath = Path.Combine(drawing.Folder, "修正后.xlsx");
+        // Span 1's beam count as Excel saves a formula: the cached value is read.
+        TestDrawing.EditSheet(drawing.ExportExcelPath, "布梁", cells => cells["I3"].ReplaceNodes(new XElement(TestDrawing.SheetNs + "f", "3+3"), new XElement(TestDrawing.SheetNs + "v", "6")));
 
         var logs = BeamCadService.Run(options).ToList();
 

@@ -41,25 +41,32 @@ public class CalculatorTests
     }
 
     [Fact]
-    public void BridgeExcelReader_reads_the_bridge_and_its_units_from_the_unit_sheet()
+    public void BridgeExcelReader_reads_each_bridge_and_its_own_units_from_the_unit_sheet()
     {
         var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".xlsx");
         TestDrawing.WriteXlsx(path,
-            ("桥梁信息", new[] { new[] { "桥名", "中心桩号", "跨径组合", "斜交角度" }, new[] { "甲桥", "1234.5", "4x25", "75" } }),
+            ("桥梁信息", new[] { new[] { "桥名", "中心桩号", "跨径组合", "斜交角度" }, new[] { "甲桥", "1234.5", "4x25", "75" }, new[] { "乙桥", "2000", "3x30", "90" } }),
             ("上部分联", new[]
             {
                 new[] { "联号", "桥名", "单联规格", "结构形式" },
                 new[] { "1", "甲桥", "3x25", "预应力混凝土连续箱梁" },
-                new[] { "2", "甲桥", "1x25", "简支T梁" }
+                new[] { "2", "甲桥", "1x25", "简支T梁" },
+                new[] { "1", "乙桥", "2x30", "连续T梁" },
+                new[] { "2", "", "1x30", "简支T梁" }
             }));
         try
         {
-            var bridge = Assert.Single(BridgeExcelReader.Read(path));
+            var bridges = BridgeExcelReader.Read(path);
 
+            var bridge = bridges[0];
             Assert.Equal(("甲桥", 1234.5, 75.0, 4), (bridge.Name, bridge.CenterStation, bridge.SkewAngleDegrees, bridge.Spans.Count));
             Assert.Equal(
                 new[] { (0, 3, BridgeStructureType.Continuous), (3, 1, BridgeStructureType.SimplySupported) },
                 bridge.Units.Select(x => (x.StartSpanIndex, x.SpanCount, x.StructureType)));
+            // 乙桥 takes its own rows, the second one under a merged (empty) name cell.
+            Assert.Equal(
+                new[] { (0, 2, BridgeStructureType.Continuous), (2, 1, BridgeStructureType.SimplySupported) },
+                bridges[1].Units.Select(x => (x.StartSpanIndex, x.SpanCount, x.StructureType)));
         }
         finally
         {

@@ -5,6 +5,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Security;
 using System.Text;
+using System.Xml.Linq;
 using AutoBeam.Cad;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
@@ -126,6 +127,28 @@ internal sealed class TestDrawing : IDisposable
                 + string.Concat(row.Select((cell, c) => $"<c r=\"{(char)('A' + c)}{r + 1}\" t=\"inlineStr\"><is><t>{SecurityElement.Escape(cell)}</t></is></c>")) + "</row>");
             Entry($"xl/worksheets/sheet{i + 1}.xml", $"<worksheet xmlns=\"{main}\"><sheetData>{string.Concat(rows)}</sheetData></worksheet>");
         }
+    }
+
+    public static readonly XNamespace SheetNs = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
+
+    /// <summary>Opens one sheet of an .xlsx by name, hands its cells (by reference, e.g. "I3") to the test to read or change, and saves it back.</summary>
+    public static void EditSheet(string path, string sheetName, Action<IReadOnlyDictionary<string, XElement>> edit)
+    {
+        XNamespace rel = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
+        using var zip = ZipFile.Open(path, ZipArchiveMode.Update);
+        XDocument Load(string name)
+        {
+            using var stream = zip.GetEntry(name)!.Open();
+            return XDocument.Load(stream);
+        }
+
+        var id = Load("xl/workbook.xml").Descendants(SheetNs + "sheet").First(x => (string)x.Attribute("name") == sheetName).Attribute(rel + "id")!.Value;
+        var entry = "xl/" + Load("xl/_rels/workbook.xml.rels").Root!.Elements().First(x => (string)x.Attribute("Id") == id).Attribute("Target")!.Value;
+        var sheet = Load(entry);
+        edit(sheet.Descendants(SheetNs + "c").ToDictionary(x => (string)x.Attribute("r")));
+        zip.GetEntry(entry)!.Delete();
+        using var writer = zip.CreateEntry(entry).Open();
+        sheet.Save(writer);
     }
 
     public void Dispose()

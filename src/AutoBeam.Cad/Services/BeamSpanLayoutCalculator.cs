@@ -192,7 +192,7 @@ public static class BeamSpanLayoutCalculator
         var hasLeftAdjustment = layout.LeftAdjustment > 1e-9;
         var hasRightAdjustment = layout.RightAdjustment > 1e-9;
         layout.AdjustmentSide = hasLeftAdjustment && hasRightAdjustment ? "左右侧" : hasLeftAdjustment ? "左侧" : hasRightAdjustment ? "右侧" : layout.AdjustmentSide;
-        note = CreateManualCorrectionNote(startWet, endWet, options);
+        note = CreateManualCorrectionNote(startWet, endWet, options, leftCorrection.SpanIndex);
         layout.AdjustmentNote = string.IsNullOrWhiteSpace(layout.AdjustmentNote) ? note : layout.AdjustmentNote + "；" + note;
         return true;
     }
@@ -207,13 +207,13 @@ public static class BeamSpanLayoutCalculator
         return Enumerable.Range(0, beamCount).Select(i => leftOffset + i * spacing).ToArray();
     }
 
-    private static string CreateManualCorrectionNote(double startWet, double endWet, BeamTableOptions options)
+    private static string CreateManualCorrectionNote(double startWet, double endWet, BeamTableOptions options, int spanIndex)
     {
         var notes = new List<string> { "已按Excel悬臂修正K/L列调整梁位" };
-        if (startWet < options.WetJointMin - 1e-9) notes.Add("起点湿接缝小于最小值");
-        if (startWet > options.WetJointMax + 1e-9) notes.Add("起点湿接缝大于最大值");
-        if (endWet < options.WetJointMin - 1e-9) notes.Add("终点湿接缝小于最小值");
-        if (endWet > options.WetJointMax + 1e-9) notes.Add("终点湿接缝大于最大值");
+        if (startWet < options.GetWetJointMin(spanIndex, true) - 1e-9) notes.Add("起点湿接缝小于最小值");
+        if (startWet > options.GetWetJointMax(spanIndex, true) + 1e-9) notes.Add("起点湿接缝大于最大值");
+        if (endWet < options.GetWetJointMin(spanIndex, false) - 1e-9) notes.Add("终点湿接缝小于最小值");
+        if (endWet > options.GetWetJointMax(spanIndex, false) + 1e-9) notes.Add("终点湿接缝大于最大值");
         return string.Join("，", notes);
     }
 
@@ -316,6 +316,11 @@ public static class BeamSpanLayoutCalculator
             {
                 for (var spanIndex = runEnd; spanIndex >= runStart; spanIndex--)
                 {
+                    if (layouts[spanIndex + 1] is null)
+                    {
+                        break;
+                    }
+
                     var adjacentOffsets = spanIndex == runEnd ? layouts[runEnd + 1].StartOffsets : layouts[spanIndex + 1].StartOffsets;
                     var adjacentControl = spanIndex == runEnd ? spanControls[runEnd + 1].Start : spanControls[spanIndex + 1].Start;
                     layouts[spanIndex] = CreateSpecialLayoutFromAdjacent(spanControls[spanIndex].Start, spanControls[spanIndex].End, adjacentControl, adjacentOffsets, true, options, spanIndex);
@@ -330,6 +335,11 @@ public static class BeamSpanLayoutCalculator
 
             for (var spanIndex = runStart; spanIndex <= runEnd; spanIndex++)
             {
+                if (layouts[spanIndex - 1] is null)
+                {
+                    break;
+                }
+
                 var adjacentOffsets = spanIndex == runStart ? layouts[runStart - 1].EndOffsets : layouts[spanIndex - 1].EndOffsets;
                 var adjacentControl = spanIndex == runStart ? spanControls[runStart - 1].End : spanControls[spanIndex - 1].End;
                 layouts[spanIndex] = CreateSpecialLayoutFromAdjacent(spanControls[spanIndex].Start, spanControls[spanIndex].End, adjacentControl, adjacentOffsets, false, options, spanIndex);
@@ -706,9 +716,9 @@ public static class BeamSpanLayoutCalculator
         var currentWet = CalculateWetJointFromOffsets(currentOffsets, options);
         var currentOutside = IsOutsideRoadbed(current, currentOffsets);
         var note = "特殊布梁，对面梁位线对齐";
-        if (!IsWetJointValid(currentWet, options, spanIndex, !adjacentIsEnd))
+        if (!IsWetJointValid(currentWet, options, spanIndex, adjacentIsEnd))
         {
-            var min = options.GetWetJointMax(spanIndex, !adjacentIsEnd);
+            var min = options.GetWetJointMax(spanIndex, adjacentIsEnd);
             currentOffsets = CreateSpecialOffsetsByWetJoint(current, beamCount, min, options, out _, out currentWet, out currentOutside);
             note = "特殊布梁，湿接缝按最大值控制";
         }

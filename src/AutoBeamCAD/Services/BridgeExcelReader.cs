@@ -58,7 +58,7 @@ public static class BridgeExcelReader
             var unitSheet = sheets[unitSheetIndex];
             var unitRows = ReadRows(zip, ResolveSheetPath(zip, unitSheet.RelId), sharedStrings).ToList();
             foreach (var bridge in bridges)
-                bridge.Units = ReadUnits(unitRows, bridge.Spans.Count);
+                bridge.Units = ReadUnits(unitRows, bridge.Spans.Count, bridge.Name);
         }
 
         foreach (var bridge in bridges)
@@ -102,7 +102,7 @@ public static class BridgeExcelReader
         return BridgeStructureType.Unknown;
     }
 
-    private static IReadOnlyList<BridgeUnitInfo> ReadUnits(IReadOnlyList<List<string>> rows, int spanCount)
+    private static IReadOnlyList<BridgeUnitInfo> ReadUnits(IReadOnlyList<List<string>> rows, int spanCount, string bridgeName)
     {
         if (spanCount <= 0 || rows.Count == 0) return Array.Empty<BridgeUnitInfo>();
 
@@ -114,7 +114,15 @@ public static class BridgeExcelReader
         var spanColumnIndex = FindIndex(headers, "单联规格", "跨径", "规格");
         if (spanColumnIndex < 0) spanColumnIndex = 3;
 
+        // 分联表列出多座桥时只取本桥的行；合并单元格的桥名只写在首行，沿用到下方各行
+        var bridgeNameIndex = FindIndex(headers, "桥名", "名称");
+        var rowBridgeName = string.Empty;
         var dataRows = rows.Skip(headerRowIndex >= 0 ? headerRowIndex + 1 : 0)
+            .Where(x =>
+            {
+                if (!string.IsNullOrWhiteSpace(Get(x, bridgeNameIndex))) rowBridgeName = Get(x, bridgeNameIndex).Trim();
+                return bridgeNameIndex < 0 || rowBridgeName == bridgeName;
+            })
             .Where(x => x.Count > structureIndex && !string.IsNullOrWhiteSpace(Get(x, structureIndex)))
             .ToList();
 

@@ -232,6 +232,12 @@ namespace AutoBeam.Cad
                 return new[] { startPoint, endPoint };
             }
 
+            // The chain follows each curve's drawn direction: an edge drawn from endPoint towards startPoint is sampled the other way and reversed.
+            if (chain[chain.Count - 1] != endIndex && BuildSegmentChain(segments, endIndex, startIndex, 0.05).Last() == startIndex)
+            {
+                return SampleCurveChainBetweenPoints(curveIds, endPoint, startPoint, tr, step).Reverse().ToArray();
+            }
+
             var result = new List<Point2>();
             AddDistinct(result, startPoint);
             for (var chainPos = 0; chainPos < chain.Count; chainPos++)
@@ -269,7 +275,8 @@ namespace AutoBeam.Cad
             var bestDistance = double.MaxValue;
             for (var i = 0; i < segments.Count; i++)
             {
-                var distance = Math.Min(segments[i].P0.DistanceTo(point), segments[i].P1.DistanceTo(point));
+                var closest = segments[i].Curve.GetClosestPointTo(new Point3d(point.X, point.Y, 0), false);
+                var distance = point.DistanceTo(new Point2(closest.X, closest.Y));
                 if (distance < bestDistance)
                 {
                     bestDistance = distance;
