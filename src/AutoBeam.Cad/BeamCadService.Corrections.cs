@@ -3,15 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using Autodesk.AutoCAD.ApplicationServices;
-using Autodesk.AutoCAD.DatabaseServices;
-using Autodesk.AutoCAD.EditorInput;
-using Autodesk.AutoCAD.Geometry;
-using Autodesk.AutoCAD.Runtime;
-using Autodesk.AutoCAD.Colors;
-using System.Windows;
-using AutoBeam.Cad;
-using AcadColor = Autodesk.AutoCAD.Colors.Color;
 
 namespace AutoBeam.Cad
 {

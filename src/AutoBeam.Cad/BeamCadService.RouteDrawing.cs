@@ -1,11 +1,10 @@
-using Autodesk.AutoCAD.ApplicationServices;
+using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
-using Autodesk.AutoCAD.Runtime;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
-using AcExceptionStatus = Autodesk.AutoCAD.Runtime.ErrorStatus;
 
 namespace AutoBeam.Cad
 {
@@ -110,7 +109,7 @@ namespace AutoBeam.Cad
                 var param = curve.GetParameterAtDistance(clampedDistance);
                 var tangent = curve.GetFirstDerivative(param);
                 var vector = new Vector2(tangent.X, tangent.Y);
-                return vector.Length <= 1e-9 ? (Vector2?)null : vector.Normalize();
+                return vector.Length <= 1e-9 ? null : vector.Normalize();
             }
             catch
             {
@@ -373,7 +372,7 @@ namespace AutoBeam.Cad
             polyline.Layer = layer;
             if (colorIndex.HasValue)
             {
-                polyline.Color = Autodesk.AutoCAD.Colors.Color.FromColorIndex(Autodesk.AutoCAD.Colors.ColorMethod.ByAci, colorIndex.Value);
+                polyline.Color = Color.FromColorIndex(ColorMethod.ByAci, colorIndex.Value);
             }
             Append(model, tr, polyline);
         }
@@ -485,10 +484,10 @@ namespace AutoBeam.Cad
             {
                 var row = rows[i];
                 y -= 3.5;
-                var left = string.Join(",", row.LeftCantilevers.Select(x => x.ToString("F2", System.Globalization.CultureInfo.InvariantCulture)));
-                var right = string.Join(",", row.RightCantilevers.Select(x => x.ToString("F2", System.Globalization.CultureInfo.InvariantCulture)));
-                var count = row.IsValid ? row.BeamCount.ToString(System.Globalization.CultureInfo.InvariantCulture) : "--";
-                var wet = row.IsValid ? row.WetJointWidth.ToString("F3", System.Globalization.CultureInfo.InvariantCulture) : "--";
+                var left = string.Join(",", row.LeftCantilevers.Select(x => x.ToString("F2", CultureInfo.InvariantCulture)));
+                var right = string.Join(",", row.RightCantilevers.Select(x => x.ToString("F2", CultureInfo.InvariantCulture)));
+                var count = row.IsValid ? row.BeamCount.ToString(CultureInfo.InvariantCulture) : "--";
+                var wet = row.IsValid ? row.WetJointWidth.ToString("F3", CultureInfo.InvariantCulture) : "--";
                 DrawText(
                     $"{row.Index,2}  {FormatStation(row.Station),10}  {row.TotalWidth,6:F3}  {count,5}  {wet,6}  {left,-35}  {right,-35}  {row.Note}",
                     new Point2(start.X, y),

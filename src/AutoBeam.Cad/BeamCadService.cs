@@ -1,17 +1,12 @@
 using System;
 using System.Collections.Generic;
-using System.Collections;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using Autodesk.AutoCAD.ApplicationServices;
-using Autodesk.AutoCAD.ApplicationServices.Core;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Colors;
-using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.EditorInput;
-using Autodesk.AutoCAD.Runtime;
-using CadDb = Autodesk.AutoCAD.DatabaseServices;
 
 namespace AutoBeam.Cad
 {

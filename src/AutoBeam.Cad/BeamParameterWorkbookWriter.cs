@@ -2754,7 +2754,7 @@ namespace AutoBeam.Cad
             if (cell == null)
             {
                 string cellStyle = GetNeighborCellStyle(rowElement, column, row)
-                    ?? (value is string ? ((uint)TextStyle).ToString(CultureInfo.InvariantCulture) : ((uint)Decimal3Style).ToString(CultureInfo.InvariantCulture));
+                    ?? (value is string ? TextStyle.ToString(CultureInfo.InvariantCulture) : Decimal3Style.ToString(CultureInfo.InvariantCulture));
                 cell = new XElement(
                     MainNs + "c",
                     new XAttribute("r", reference),

@@ -1,11 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Windows;
-using AcadApp = Autodesk.AutoCAD.ApplicationServices.Application;
-using Autodesk.AutoCAD.DatabaseServices;
-using Autodesk.AutoCAD.EditorInput;
-using Autodesk.AutoCAD.Geometry;
-using Autodesk.AutoCAD.Runtime;
 
 namespace AutoBeam.Cad
 {
