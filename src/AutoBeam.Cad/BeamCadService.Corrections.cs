@@ -74,10 +74,10 @@ namespace AutoBeam.Cad
                     continue;
                 }
 
-                correctionMap.TryGetValue((spanIndex, true), out var startCorrection);
-                correctionMap.TryGetValue((spanIndex, false), out var endCorrection);
-                var startInput = CreateCorrectionSideInput(spanControl.Start, startLeft, startRight, startCorrection?.StartAdjustment, endCorrection?.StartAdjustment);
-                var endInput = CreateCorrectionSideInput(spanControl.End, endLeft, endRight, startCorrection?.EndAdjustment, endCorrection?.EndAdjustment);
+                correctionMap.TryGetValue((spanIndex, true), out var leftSideCorrection);
+                correctionMap.TryGetValue((spanIndex, false), out var rightSideCorrection);
+                var startInput = CreateCorrectionSideInput(spanControl.Start, startLeft, startRight, leftSideCorrection?.StartAdjustment, rightSideCorrection?.StartAdjustment);
+                var endInput = CreateCorrectionSideInput(spanControl.End, endLeft, endRight, leftSideCorrection?.EndAdjustment, rightSideCorrection?.EndAdjustment);
                 BeamSpanLayout corrected = CreateCorrectedSpanLayout(
                     spanControl.Start,
                     spanControl.End,

@@ -249,10 +249,10 @@ namespace AutoBeam.Cad
                         DrawCalculatedBeamLines(activeControlLines, rows, plan, modelSpace, tr, options);
                         foreach (BeamTableRow row in rows)
                         {
-                            string sp = row.IsValid ? row.BeamCount.ToString(CultureInfo.InvariantCulture) : "--";
-                            string st = row.IsValid ? row.WetJointWidth.ToString("F3", CultureInfo.InvariantCulture) : "--";
+                            string beamCountText = row.IsValid ? row.BeamCount.ToString(CultureInfo.InvariantCulture) : "--";
+                            string wetJointText = row.IsValid ? row.WetJointWidth.ToString("F3", CultureInfo.InvariantCulture) : "--";
                             logs.Add(string.Format("布梁第{0}孔 起点{1} 总宽={2:F3} 梁片数={3} 平均湿接缝={4} {5} {6}",
-                                row.Index + 1, FormatStation(row.Station), row.TotalWidth, sp, st, FormatCantileverEnds(row), row.Note));
+                                row.Index + 1, FormatStation(row.Station), row.TotalWidth, beamCountText, wetJointText, FormatCantileverEnds(row), row.Note));
                         }
                         if (options.EnableCantileverOptimization)
                         {

@@ -49,7 +49,7 @@ public sealed class BeamPanel : UserControl
     private readonly CheckBox _drawPierNumbers = Check("显示墩号圆圈", true);
     private readonly CheckBox _useCadCenterlineForRoute = Check("生成路线优先使用CAD中心线图层，并按桥梁中心桩号校准标注", false);
     private readonly CheckBox _allowNoRouteFileMode = Check("无路线文件模式：ICD为空时使用CAD中心线和已有跨径线布梁", true);
-    private readonly CheckBox _autoLayer = Check("按图层读取边线/跨径线；取消勾选后运行时手动框选", true);
+    private readonly CheckBox _useLayerSelection = Check("按图层读取边线/跨径线；取消勾选后运行时手动框选", true);
     private readonly CheckBox _clearOutputLayers = Check("生成前清理本插件输出图层已有内容", true);
     private readonly CheckBox _clearRouteOutputLayers = Check("生成前清理路线、桩号、跨径线等输出图层已有内容", true);
     private readonly CheckBox _clearWidthOutputLayers = Check("生成前清理桥宽、墩号等输出图层已有内容", true);
@@ -90,7 +90,7 @@ public sealed class BeamPanel : UserControl
         AddComboRow(root, "图中已有跨径线图层：用于精确计算桥宽", _spanLayer);
         AddComboRow(root, "CAD中心线/设计线图层：仅作临时校核，最终仍要吃透ICD", _centerLayer);
         root.Children.Add(_allowNoRouteFileMode);
-        root.Children.Add(_autoLayer);
+        root.Children.Add(_useLayerSelection);
         root.Children.Add(_clearOutputLayers);
         root.Children.Add(Label("上面的总开关会同步各功能页清理选项；也可在各页单独控制。"));
         var refresh = Button("刷新当前CAD图层");
@@ -136,9 +136,9 @@ public sealed class BeamPanel : UserControl
         var width = Button("标注每个跨径线位置桥宽");
         width.Click += (_, _) => Run(BeamAction.AnnotateSpanWidths, _widthLog);
         root.Children.Add(width);
-        var calc = Button("计算桥宽和交点坐标");
-        calc.Click += (_, _) => Run(BeamAction.CalculateWidth, _widthLog);
-        root.Children.Add(calc);
+        var calculate = Button("计算桥宽和交点坐标");
+        calculate.Click += (_, _) => Run(BeamAction.CalculateWidth, _widthLog);
+        root.Children.Add(calculate);
         root.Children.Add(Label("交点坐标和桥宽结果："));
         root.Children.Add(_widthLog);
         return Scroll(root);
@@ -174,15 +174,15 @@ public sealed class BeamPanel : UserControl
         var run = Button("自动布梁");
         run.Click += (_, _) => Run(BeamAction.DrawBeams, _beamLog);
         root.Children.Add(run);
-        var cant = Button("生成悬臂线");
-        cant.Click += (_, _) => Run(BeamAction.DrawCantileverLines, _beamLog);
-        root.Children.Add(cant);
+        var cantilever = Button("生成悬臂线");
+        cantilever.Click += (_, _) => Run(BeamAction.DrawCantileverLines, _beamLog);
+        root.Children.Add(cantilever);
         var widened = Button("输出桥梁加宽边线");
         widened.Click += (_, _) => Run(BeamAction.DrawWidenedBridgeEdges, _beamLog);
         root.Children.Add(widened);
-        var refreshCant = Button("刷新悬臂线");
-        refreshCant.Click += (_, _) => Run(BeamAction.RefreshCantileverLines, _beamLog);
-        root.Children.Add(refreshCant);
+        var refreshCantilever = Button("刷新悬臂线");
+        refreshCantilever.Click += (_, _) => Run(BeamAction.RefreshCantileverLines, _beamLog);
+        root.Children.Add(refreshCantilever);
         var area = Button("输出桥梁面积");
         area.Click += (_, _) => Run(BeamAction.ExportBridgeAreaExcel, _beamLog);
         root.Children.Add(area);
@@ -238,7 +238,7 @@ public sealed class BeamPanel : UserControl
             RightLayerName = _rightLayer.Text.Trim(),
             SpanLayerName = _spanLayer.Text.Trim(),
             CenterLayerName = _centerLayer.Text.Trim(),
-            UseLayerSelection = _autoLayer.IsChecked == true,
+            UseLayerSelection = _useLayerSelection.IsChecked == true,
             DrawStationMarks = _drawStationTicks.IsChecked == true || _drawStationText.IsChecked == true,
             DrawStationTicks = _drawStationTicks.IsChecked == true,
             DrawStationText = _drawStationText.IsChecked == true,

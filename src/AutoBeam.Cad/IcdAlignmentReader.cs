@@ -122,18 +122,18 @@ public static class IcdAlignmentReader
                     }
                 case 3 when nums.Length >= 4: // clothoid from curvature 0 to 1/|radius|
                     {
-                        double l = nums[1];
+                        double clothoidParameter = nums[1];
                         double radius = nums[2];
-                        double length = l * l / Math.Abs(radius);
+                        double length = clothoidParameter * clothoidParameter / Math.Abs(radius);
                         double sign = Math.Sign(nums[3]);
                         AddSegment(AlignmentSegmentType.Spiral, length, Math.Abs(radius), sign, s => sign / Math.Abs(radius) * s / Math.Max(length, 1e-9));
                         break;
                     }
                 case 4 when nums.Length >= 4: // clothoid from curvature 1/|radius| to 0
                     {
-                        double l = nums[1];
+                        double clothoidParameter = nums[1];
                         double radius = nums[2];
-                        double length = l * l / Math.Abs(radius);
+                        double length = clothoidParameter * clothoidParameter / Math.Abs(radius);
                         double sign = Math.Sign(nums[3]);
                         AddSegment(AlignmentSegmentType.Spiral, length, Math.Abs(radius), sign, s => sign / Math.Abs(radius) * (1.0 - s / Math.Max(length, 1e-9)));
                         break;

@@ -493,15 +493,15 @@ public static class BeamSpanLayoutCalculator
             }
         }
 
-        var splitReduction = shortage / 2.0;
-        var oppositeReduction = shortage / 2.0;
-        if (splitReduction > leftProjected + 1e-9 || oppositeReduction > rightProjected + 1e-9)
+        var leftReduction = shortage / 2.0;
+        var rightReduction = shortage / 2.0;
+        if (leftReduction > leftProjected + 1e-9 || rightReduction > rightProjected + 1e-9)
         {
             return null;
         }
 
-        var projectedLeft = leftProjected - splitReduction;
-        var projectedRight = rightProjected - oppositeReduction;
+        var projectedLeft = leftProjected - leftReduction;
+        var projectedRight = rightProjected - rightReduction;
         var outerLeft = leftOuter * (leftProjected < 1e-9 ? 0 : projectedLeft / leftProjected);
         var outerRight = rightOuter * (rightProjected < 1e-9 ? 0 : projectedRight / rightProjected);
         var offsets = new List<IReadOnlyList<double>>();
@@ -708,18 +708,18 @@ public static class BeamSpanLayoutCalculator
             return null;
         }
 
-        var adjacentStart = adjacentIsEnd ? end : start;
+        var adjacentSide = adjacentIsEnd ? end : start;
         var current = adjacentIsEnd ? start : end;
         var adjacentWet = CalculateWetJointFromOffsets(adjacentOffsets, options);
-        var adjacentOutside = IsOutsideRoadbed(adjacentStart, adjacentOffsets);
+        var adjacentOutside = IsOutsideRoadbed(adjacentSide, adjacentOffsets);
         var currentOffsets = adjacentOffsets;
         var currentWet = CalculateWetJointFromOffsets(currentOffsets, options);
         var currentOutside = IsOutsideRoadbed(current, currentOffsets);
         var note = "特殊布梁，对面梁位线对齐";
         if (!IsWetJointValid(currentWet, options, spanIndex, adjacentIsEnd))
         {
-            var min = options.GetWetJointMax(spanIndex, adjacentIsEnd);
-            currentOffsets = CreateSpecialOffsetsByWetJoint(current, beamCount, min, options, out _, out currentWet, out currentOutside);
+            var max = options.GetWetJointMax(spanIndex, adjacentIsEnd);
+            currentOffsets = CreateSpecialOffsetsByWetJoint(current, beamCount, max, options, out _, out currentWet, out currentOutside);
             note = "特殊布梁，湿接缝按最大值控制";
         }
 
@@ -1106,7 +1106,7 @@ public static class BeamSpanLayoutCalculator
         var startIsWide = start.TotalWidth >= end.TotalWidth;
         var wide = startIsWide ? start : end;
         var narrow = startIsWide ? end : start;
-        var wetSide = startIsWide;
+        var wideSide = startIsWide;
         var narrowSide = !startIsWide;
         for (var beamCount = 2; beamCount <= maxBeamCount; beamCount++)
         {
@@ -1118,7 +1118,7 @@ public static class BeamSpanLayoutCalculator
 
             var wideSpacing = wideAvailable / (beamCount - 1);
             var wideWet = wideSpacing - jointDeduct;
-            if (!IsWetJointValid(wideWet, options, spanIndex, wetSide))
+            if (!IsWetJointValid(wideWet, options, spanIndex, wideSide))
             {
                 continue;
             }
