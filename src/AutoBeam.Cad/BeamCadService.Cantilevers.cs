@@ -240,7 +240,6 @@ namespace AutoBeam.Cad
                 if (Math.Abs(stations[Math.Max(0, Math.Min(index + 1, stations.Length - 1))] - station) < 1E-9 && index > 0)
                 {
                     station = stations[index - 1];
-                    var unused = stations[index];
                 }
                 rows[index].Station = station;
                 

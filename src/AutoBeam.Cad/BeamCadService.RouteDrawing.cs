@@ -63,8 +63,7 @@ namespace AutoBeam.Cad
         private static AlignmentSample CreateCadAlignmentSample(Curve curve, double distance, double stationAtCurveStart, bool reverseDirection)
         {
             var length = Math.Max(GetCurveLengthSafe(curve), 1.0);
-            var clampedDistance = distance;
-            clampedDistance = Math.Max(0.0, Math.Min(length, clampedDistance));
+            var clampedDistance = Math.Max(0.0, Math.Min(length, distance));
             var point = curve.GetPointAtDist(clampedDistance);
             return new AlignmentSample(
                 reverseDirection ? stationAtCurveStart - distance : stationAtCurveStart + distance,

@@ -272,10 +272,7 @@ namespace AutoBeam.Cad
                     }
                     else
                     {
-                        IReadOnlyList<ObjectId> realBridgeEdgeIds = options.Action == BeamAction.RefreshCantileverLines
-                            ? widenedBridgeEdgeIds
-                            : Array.Empty<ObjectId>();
-                        int cantileverCount = DrawCantileverControlLines(activeControlLines, rows, plan, leftIds, rightIds, realBridgeEdgeIds, modelSpace, tr, options);
+                        int cantileverCount = DrawCantileverControlLines(activeControlLines, rows, plan, leftIds, rightIds, widenedBridgeEdgeIds, modelSpace, tr, options);
                         logs.Add(string.Format("已生成悬臂线：每跨{0}等分，输出Xb1~Xb{1}，图层 {2}，共{3}个断面。", options.CantileverDivisionCount, options.CantileverDivisionCount + 1, options.CantileverControlLayer, cantileverCount));
                     }
                 }

@@ -228,7 +228,7 @@ public sealed class BeamPanel : UserControl
 
     private BeamRunOptions CreateOptions(BeamAction action)
     {
-        var options = new BeamRunOptions
+        return new BeamRunOptions
         {
             Action = action,
             IcdPath = _icdPath.Text.Trim(),
@@ -286,7 +286,6 @@ public sealed class BeamPanel : UserControl
             AllowNoRouteFileMode = _allowNoRouteFileMode.IsChecked == true,
             DrawRouteAlignment = _drawRouteAlignment.IsChecked == true
         };
-        return options;
     }
 
     private bool ShouldClear(BeamAction action)

@@ -293,9 +293,8 @@ namespace AutoBeam.Cad
         {
             if (!string.IsNullOrWhiteSpace(sourceExcelPath) && File.Exists(sourceExcelPath))
             {
-                var originalWorkbook = sourceExcelPath;
                 foreach (ExcelSheetValues sheet in BridgeExcelReader.ReadSheetValues(
-                             originalWorkbook,
+                             sourceExcelPath,
                              new[] { "桥梁信息", "信息", "上部分联" }))
                 {
                     string outputSheetName = sheet.Name.Contains("上部分联") ? "上部分联" : "桥梁信息表";
@@ -437,10 +436,9 @@ namespace AutoBeam.Cad
                         continue;
                     }
 
-                    string rawBeamCount = GetCellText(cells, "I", row);
-                    if (!int.TryParse(rawBeamCount, NumberStyles.Integer, CultureInfo.InvariantCulture, out int beamCount) || beamCount < 2)
+                    if (!int.TryParse(beamCountText, NumberStyles.Integer, CultureInfo.InvariantCulture, out int beamCount) || beamCount < 2)
                     {
-                        AddLimitedMessage(messages, $"布梁sheet第{row}行跳过：I列梁片数无法识别，实际值“{rawBeamCount}”。");
+                        AddLimitedMessage(messages, $"布梁sheet第{row}行跳过：I列梁片数无法识别，实际值“{beamCountText}”。");
                         continue;
                     }
 

@@ -655,7 +655,7 @@ public static class BeamSpanLayoutCalculator
             return null;
         }
 
-        var wideOffsets = CreateSpecialOffsetsAtStandardCantilever(wide, beamCount, options, out var wideSpacing, out var wideWet, out var wideOutside);
+        var wideOffsets = CreateSpecialOffsetsAtStandardCantilever(wide, beamCount, options, out _, out var wideWet, out var wideOutside);
         if (wideOffsets is null)
         {
             return null;

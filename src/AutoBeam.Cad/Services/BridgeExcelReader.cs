@@ -231,10 +231,9 @@ public static class BridgeExcelReader
             }
 
             var max = cells.Count == 0 ? 0 : cells.Keys.Max() + 1;
-            var list = Enumerable.Range(0, max)
+            yield return Enumerable.Range(0, max)
                 .Select(i => cells.TryGetValue(i, out var value) ? value : string.Empty)
                 .ToList();
-            yield return list;
         }
     }
 
