@@ -257,7 +257,7 @@ public sealed class BeamPanel : UserControl
             CantileverMin = 0.8,
             CantileverMax = 1.8,
             CantileverDivisionCount = Math.Max(1, (int)Math.Round(Parse(_cantileverDivisionCount.Text, 10d))),
-            WetJointPreference = _preferWetJointMax.IsChecked == true ? WetJointPreference.Maximum : _preferWetJointMin.IsChecked == true ? WetJointPreference.Minimum : WetJointPreference.Equal,
+            WetJointPreference = _preferWetJointMax.IsChecked == true ? WetJointPreference.Max : _preferWetJointMin.IsChecked == true ? WetJointPreference.Min : WetJointPreference.Middle,
             RouteOutputLayer = _routeOutLayer.Text.Trim(),
             StationOutputLayer = _stationOutLayer.Text.Trim(),
             SpanOutputLayer = _spanOutLayer.Text.Trim(),

@@ -26,15 +26,12 @@ public enum BeamOutputAction
     DrawWidenedBridgeEdges
 }
 
-/// <summary>湿接缝策略：接近中值、尽量大、尽量小。面板使用 Equal/Maximum/Minimum 同名值。</summary>
+/// <summary>湿接缝策略：接近中值、尽量大、尽量小。</summary>
 public enum WetJointPreference
 {
     Middle,
     Max,
-    Min,
-    Equal = Middle,
-    Maximum = Max,
-    Minimum = Min
+    Min
 }
 
 public enum BridgeStructureType

@@ -80,9 +80,9 @@ public class CalculatorTests
         // 50 m: 16 beams give a 0.717 m wet joint, 17 beams 0.522 m; both within 0.4~0.8.
         int Count(WetJointPreference preference) => BeamTableCalculator.SelectPlan(50.0, new BeamTableOptions { WetJointPreference = preference }).BeamCount;
 
-        Assert.Equal(16, Count(WetJointPreference.Maximum));
-        Assert.Equal(17, Count(WetJointPreference.Minimum));
-        Assert.Equal(17, Count(WetJointPreference.Equal));
+        Assert.Equal(16, Count(WetJointPreference.Max));
+        Assert.Equal(17, Count(WetJointPreference.Min));
+        Assert.Equal(17, Count(WetJointPreference.Middle));
         Assert.False(BeamTableCalculator.SelectPlan(19.75, new BeamTableOptions()).IsValid);
     }
 
