@@ -1100,7 +1100,7 @@ namespace AutoBeam.Cad
             int extraStartColumn = baseColumnCount + 2;
             bool hasExtraColumns = writeReviewColumnContent || preservedExtra != null;
             int columnCount = hasExtraColumns ? extraStartColumn + CantileverExtraColumnCount - 1 : baseColumnCount;
-            CantileverExtraLayout exact = CreateCantileverExtraLayout(sampleCount, baseColumnCount, extraStartColumn);
+            CantileverExtraLayout extraLayout = CreateCantileverExtraLayout(sampleCount, baseColumnCount, extraStartColumn);
             var sheet = new SheetData(columnCount);
             sheet.Rows.Add(hasExtraColumns && writeReviewColumnContent
                 ? WithCellsAt(Row(Title("悬臂参数表")), extraStartColumn, CreateCantileverExtraHeaderRow1())
@@ -1137,8 +1137,8 @@ namespace AutoBeam.Cad
             {
                 int? unit = FindUnitIndex(bridge, spanIndex);
                 int startRow = sheet.Rows.Count + 1;
-                sheet.Rows.Add(CreateCantileverRow(bridge, unit, spanIndex + 1, "左边梁", rows[spanIndex].LeftCantilevers, rows[spanIndex], leftStandard, true, sampleCount, exact, startRow, dataRowCount, hasExtraColumns && writeReviewColumnContent));
-                sheet.Rows.Add(CreateCantileverRow(bridge, unit, spanIndex + 1, "右边梁", rows[spanIndex].RightCantilevers, rows[spanIndex], rightStandard, false, sampleCount, exact, startRow + 1, dataRowCount, hasExtraColumns && writeReviewColumnContent));
+                sheet.Rows.Add(CreateCantileverRow(bridge, unit, spanIndex + 1, "左边梁", rows[spanIndex].LeftCantilevers, rows[spanIndex], leftStandard, true, sampleCount, extraLayout, startRow, dataRowCount, hasExtraColumns && writeReviewColumnContent));
+                sheet.Rows.Add(CreateCantileverRow(bridge, unit, spanIndex + 1, "右边梁", rows[spanIndex].RightCantilevers, rows[spanIndex], rightStandard, false, sampleCount, extraLayout, startRow + 1, dataRowCount, hasExtraColumns && writeReviewColumnContent));
                 sheet.Merges.Add($"D{startRow}:D{startRow + 1}");
             }
 
@@ -1606,11 +1606,11 @@ namespace AutoBeam.Cad
                     ? layoutPlan.SpanLayouts[spanIndex]
                     : null;
                 SpanControlPair pair = GetSpanControlPair(layoutPlan, controls, spanIndex);
-                var points = layout == null
+                var pieces = layout == null
                     ? Array.Empty<BeamPieceLine>()
                     : BeamSpanLayoutCalculator.CreatePieceLines(pair.Start, pair.End, layout);
-                BeamPieceLine? first = points.FirstOrDefault();
-                BeamPieceLine? last = points.LastOrDefault();
+                BeamPieceLine? first = pieces.FirstOrDefault();
+                BeamPieceLine? last = pieces.LastOrDefault();
                 int startRow = sheet.Rows.Count + 1;
                 sheet.Rows.Add(CreateLayoutSideRow(
                     bridge,
@@ -1824,8 +1824,8 @@ namespace AutoBeam.Cad
                 return null;
             }
 
-            int safe = Math.Max(0, Math.Min(spanIndex, Math.Max(0, bridge.Spans.Count - 1)));
-            return bridge.Units.FirstOrDefault(x => safe >= x.StartSpanIndex && safe <= x.EndSpanIndex)?.UnitIndex;
+            int safeSpan = Math.Max(0, Math.Min(spanIndex, Math.Max(0, bridge.Spans.Count - 1)));
+            return bridge.Units.FirstOrDefault(x => safeSpan >= x.StartSpanIndex && safeSpan <= x.EndSpanIndex)?.UnitIndex;
         }
 
         private static void MergeSameColumn(SheetData sheet, string column, int startRow)
@@ -2077,7 +2077,7 @@ namespace AutoBeam.Cad
                     new XAttribute("name", "Normal"),
                     new XAttribute("xfId", "0"),
                     new XAttribute("builtinId", "0")));
-            var workbookXml = new XElement(MainNs + "styleSheet",
+            var styleSheet = new XElement(MainNs + "styleSheet",
                 numFmts,
                 fonts,
                 fills,
@@ -2085,7 +2085,7 @@ namespace AutoBeam.Cad
                 cellStyleXfs,
                 cellXfs,
                 cellStyles);
-            return new XDocument(workbookXml);
+            return new XDocument(styleSheet);
         }
 
         private static XElement BorderLine(string name)
