@@ -321,8 +321,8 @@ public static class BeamSpanLayoutCalculator
                         break;
                     }
 
-                    var adjacentOffsets = spanIndex == runEnd ? layouts[runEnd + 1].StartOffsets : layouts[spanIndex + 1].StartOffsets;
-                    var adjacentControl = spanIndex == runEnd ? spanControls[runEnd + 1].Start : spanControls[spanIndex + 1].Start;
+                    var adjacentOffsets = layouts[spanIndex + 1].StartOffsets;
+                    var adjacentControl = spanControls[spanIndex + 1].Start;
                     layouts[spanIndex] = CreateSpecialLayoutFromAdjacent(spanControls[spanIndex].Start, spanControls[spanIndex].End, adjacentControl, adjacentOffsets, true, options, spanIndex);
                     if (layouts[spanIndex] is not null)
                     {
@@ -340,8 +340,8 @@ public static class BeamSpanLayoutCalculator
                     break;
                 }
 
-                var adjacentOffsets = spanIndex == runStart ? layouts[runStart - 1].EndOffsets : layouts[spanIndex - 1].EndOffsets;
-                var adjacentControl = spanIndex == runStart ? spanControls[runStart - 1].End : spanControls[spanIndex - 1].End;
+                var adjacentOffsets = layouts[spanIndex - 1].EndOffsets;
+                var adjacentControl = spanControls[spanIndex - 1].End;
                 layouts[spanIndex] = CreateSpecialLayoutFromAdjacent(spanControls[spanIndex].Start, spanControls[spanIndex].End, adjacentControl, adjacentOffsets, false, options, spanIndex);
                 if (layouts[spanIndex] is not null)
                 {
