@@ -232,7 +232,7 @@ namespace AutoBeam.Cad
                 return new[] { startPoint, endPoint };
             }
 
-            // The chain follows each curve's drawn direction: an edge drawn from endPoint towards startPoint is sampled the other way and reversed.
+            // The chain leaves the first curve at its drawn end: a first curve drawn towards startPoint is chained from endPoint instead, and the samples reversed.
             if (chain[chain.Count - 1] != endIndex && BuildSegmentChain(segments, endIndex, startIndex, 0.05).Last() == startIndex)
             {
                 return SampleCurveChainBetweenPoints(curveIds, endPoint, startPoint, tr, step).Reverse().ToArray();
@@ -245,17 +245,11 @@ namespace AutoBeam.Cad
                 var segment = segments[chain[chainPos]];
                 var curve = segment.Curve;
                 var length = segment.Length;
-                var fromDistance = chainPos == 0 ? GetDistanceOnCurve(curve, startPoint) : 0.0;
-                var toDistance = chainPos == chain.Count - 1 ? GetDistanceOnCurve(curve, endPoint) : length;
-                if (toDistance < fromDistance)
-                {
-                    var temp = fromDistance;
-                    fromDistance = toDistance;
-                    toDistance = temp;
-                }
-
+                var forward = chainPos == 0 || result[result.Count - 1].DistanceTo(segment.P0) <= result[result.Count - 1].DistanceTo(segment.P1);
+                var fromDistance = chainPos == 0 ? GetDistanceOnCurve(curve, startPoint) : forward ? 0.0 : length;
+                var toDistance = chainPos == chain.Count - 1 ? GetDistanceOnCurve(curve, endPoint) : forward ? length : 0.0;
                 var span = toDistance - fromDistance;
-                var stepCount = Math.Max(1, (int)Math.Ceiling(span / step));
+                var stepCount = Math.Max(1, (int)Math.Ceiling(Math.Abs(span) / step));
                 for (var i = 1; i <= stepCount; i++)
                 {
                     var d = fromDistance + span * i / stepCount;
@@ -303,10 +297,9 @@ namespace AutoBeam.Cad
             chain.Add(startIndex);
             used.Add(startIndex);
             var currentIndex = startIndex;
+            var currentEnd = segments[startIndex].P1;
             while (currentIndex != endIndex && chain.Count < segments.Count * 2)
             {
-                var current = segments[currentIndex];
-                var currentEnd = current.P1;
                 var nextIndex = -1;
                 var nextDistance = double.MaxValue;
                 for (var i = 0; i < segments.Count; i++)
@@ -333,6 +326,7 @@ namespace AutoBeam.Cad
                 chain.Add(nextIndex);
                 used.Add(nextIndex);
                 currentIndex = nextIndex;
+                currentEnd = segments[nextIndex].P0.DistanceTo(currentEnd) <= segments[nextIndex].P1.DistanceTo(currentEnd) ? segments[nextIndex].P1 : segments[nextIndex].P0;
                 if (currentIndex == endIndex)
                 {
                     break;

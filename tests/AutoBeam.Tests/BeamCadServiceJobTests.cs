@@ -271,12 +271,12 @@ public class BeamCadServiceJobTests
     {
         using var drawing = new TestDrawing();
         drawing.Erase(drawing.LeftIds.Concat(drawing.RightIds));
-        // Both edges step out by 1 m from X = 62 to 70, each drawn as three lines: the left one against the stations, the right one along them.
+        // Both edges step out by 1 m from X = 62 to 70, each drawn as three lines: the left one against the stations, the right one along them but for its middle line.
         drawing.AddLine(TestDrawing.LeftLayer, 62, 9.125, 0, 9.125);
         drawing.AddLine(TestDrawing.LeftLayer, 70, 10.125, 62, 9.125);
         drawing.AddLine(TestDrawing.LeftLayer, 200, 10.125, 70, 10.125);
         drawing.AddLine(TestDrawing.RightLayer, 0, -9.125, 62, -9.125);
-        drawing.AddLine(TestDrawing.RightLayer, 62, -9.125, 70, -10.125);
+        drawing.AddLine(TestDrawing.RightLayer, 70, -10.125, 62, -9.125);
         drawing.AddLine(TestDrawing.RightLayer, 70, -10.125, 200, -10.125);
 
         BeamCadService.Run(drawing.Options(BeamAction.ExportBridgeAreaExcel)).ToList();
