@@ -1921,7 +1921,7 @@ namespace AutoBeam.Cad
                 ? options.LeftOuterWidth
                 : CalculateStandardCantilever(row);
             double left = CalculateEndAdjustment(row.LeftCantilevers, standard, row, isStart);
-            double right = CalculateEndAdjustment(row.RightCantilevers, standard, row, isStart);
+            double right = CalculateEndAdjustment(row.RightCantilevers, options.RightOuterWidth, row, isStart);
             return Math.Abs(left) < 1e-9 && Math.Abs(right) < 1e-9
                 ? 0d
                 : (Math.Abs(left) >= Math.Abs(right) ? left : right);

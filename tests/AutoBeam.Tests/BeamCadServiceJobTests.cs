@@ -125,6 +125,21 @@ public class BeamCadServiceJobTests
     }
 
     [Fact]
+    public void DrawBeams_layout_sheet_measures_each_side_against_its_own_edge_beam_outer_width()
+    {
+        using var drawing = new TestDrawing();
+        var options = drawing.Options(BeamAction.DrawBeams);
+        options.RightEdgeBeamOuterWidth = 1.325;
+
+        BeamCadService.Run(options).ToList();
+
+        // Both sides keep their own outer width (1.625 left, 1.325 right): no pier adjustment under L and M.
+        var rows = Assert.Single(BridgeExcelReader.ReadSheetValues(drawing.ExportExcelPath, "布梁")).Rows.Where(x => x.Count > 12 && x[1] == "测试桥").ToList();
+        Assert.Equal(8, rows.Count);
+        Assert.All(rows, x => Assert.Equal((0.0, 0.0), (Math.Round(double.Parse(x[11]), 3), Math.Round(double.Parse(x[12]), 3))));
+    }
+
+    [Fact]
     public void DrawBeams_writes_the_workbook_again_with_the_kept_review_columns_as_numbers()
     {
         using var drawing = new TestDrawing();
