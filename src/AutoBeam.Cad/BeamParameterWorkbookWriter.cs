@@ -1285,7 +1285,7 @@ namespace AutoBeam.Cad
                 D3(0.8),
                 Blank(),
                 F($"IF({adjustColumn}{rowNumber}-{xStart}{rowNumber}>0,{standardStart}{rowNumber}-({adjustColumn}{rowNumber}-{xStart}{rowNumber}),{standardStart}{rowNumber})"),
-                F($"IF({adjustColumn}{rowNumber}-{xStart}{rowNumber}>0,{standardStart}{rowNumber}-({adjustColumn}{rowNumber}-{xStart}{rowNumber}),{standardEnd}{rowNumber})"),
+                F($"IF({adjustColumn}{rowNumber}-{xStart}{rowNumber}>0,{standardEnd}{rowNumber}-({adjustColumn}{rowNumber}-{xStart}{rowNumber}),{standardEnd}{rowNumber})"),
                 F(maxCantileverFormula),
                 F(minCantileverFormula),
                 Blank(),

@@ -146,6 +146,8 @@ public class BeamCadServiceJobTests
         var options = drawing.Options(BeamAction.DrawBeams);
         options.WriteReviewColumnContent = true;
         BeamCadService.Run(options).ToList();
+        // The corrected end-side standard (AC) is taken from the end standard (W), not the start standard (V).
+        TestDrawing.EditSheet(drawing.ExportExcelPath, "悬臂参数表", cells => Assert.Equal("IF(AG3-Y3>0,W3-(AG3-Y3),W3)", cells["AC3"].Element(TestDrawing.SheetNs + "f")!.Value));
 
         BeamCadService.Run(drawing.Options(BeamAction.DrawBeams)).ToList();
 
