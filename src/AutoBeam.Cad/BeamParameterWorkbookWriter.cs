@@ -250,10 +250,6 @@ namespace AutoBeam.Cad
             IReadOnlyDictionary<string, XDocument> preservedCorrectionSheets = File.Exists(correctionSource)
                 ? ReadCorrectionSheets(correctionSource)
                 : new Dictionary<string, XDocument>();
-            XDocument? preservedStyles = File.Exists(correctionSource) &&
-                                         !string.Equals(Path.GetFullPath(correctionSource), Path.GetFullPath(path), StringComparison.OrdinalIgnoreCase)
-                ? ReadStyles(correctionSource)
-                : null;
 
             BeamTableOptions tableOptions = CreateTableOptions(options);
             layoutPlan ??= BeamSpanLayoutCalculator.CreatePlan(controls, bridge, tableOptions);
@@ -273,7 +269,7 @@ namespace AutoBeam.Cad
                     bridgeAreaRows ?? Array.Empty<BridgeAreaRow>())
                 .ToList();
 
-            WriteWorkbookSafely(path, sheets, preservedStyles ?? CreateStyles());
+            WriteWorkbookSafely(path, sheets, CreateStyles());
         }
 
         private static IEnumerable<WorkbookSheet> BuildSheets(
@@ -2454,20 +2450,6 @@ namespace AutoBeam.Cad
             catch
             {
                 return new Dictionary<string, XDocument>();
-            }
-        }
-
-        private static XDocument? ReadStyles(string path)
-        {
-            try
-            {
-                using ZipArchive zip = OpenReadShared(path);
-                ZipArchiveEntry? entry = zip.GetEntry("xl/styles.xml");
-                return entry == null ? null : XDocument.Load(entry.Open());
-            }
-            catch
-            {
-                return null;
             }
         }
 

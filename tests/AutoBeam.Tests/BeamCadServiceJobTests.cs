@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Xml.Linq;
 using AutoBeam.Cad;
@@ -325,6 +326,29 @@ public class BeamCadServiceJobTests
         Assert.All(BeamYs, y => Assert.Contains(beams, x => Has(x, 50, y, 75, y)));
         Assert.Contains(logs, x => x.StartsWith("修正布梁第1孔 起点K0+050.000 梁片数=6 平均湿接缝=0.600 左边梁悬臂起长=3.125"));
         Assert.Equal(4, BeamParameterWorkbookWriter.ReadBeamLayoutSpans(options.ExportExcelPath).Count);
+
+        // The final workbook from a correction workbook saved with a style table of one format: every cell's style is in the final table.
+        using (var zip = ZipFile.Open(drawing.ExportExcelPath, ZipArchiveMode.Update))
+        {
+            zip.GetEntry("xl/styles.xml")!.Delete();
+            using var writer = new StreamWriter(zip.CreateEntry("xl/styles.xml").Open());
+            writer.Write($"<styleSheet xmlns=\"{TestDrawing.SheetNs}\"><cellXfs count=\"1\"><xf/></cellXfs></styleSheet>");
+        }
+
+        options.Action = BeamAction.ExportCorrectedExcel;
+        options.CorrectionExportExcelPath = Path.Combine(drawing.Folder, "最终.xlsx");
+        BeamCadService.Run(options).ToList();
+
+        using var final = ZipFile.OpenRead(options.CorrectionExportExcelPath);
+        XDocument Load(ZipArchiveEntry entry)
+        {
+            using var stream = entry.Open();
+            return XDocument.Load(stream);
+        }
+
+        var formats = Load(final.GetEntry("xl/styles.xml")!).Descendants(TestDrawing.SheetNs + "cellXfs").Single().Elements().Count();
+        Assert.All(final.Entries.Where(x => x.FullName.StartsWith("xl/worksheets/")).SelectMany(x => Load(x).Descendants(TestDrawing.SheetNs + "c")),
+            x => Assert.InRange((int?)x.Attribute("s") ?? 0, 0, formats - 1));
     }
 
     [Fact]
