@@ -418,6 +418,7 @@ namespace AutoBeam.Cad
 
         private static string FormatStation(double station)
         {
+            station = Math.Round(station, 3, MidpointRounding.AwayFromZero);
             var km = (int)Math.Floor(station / 1000.0);
             var meter = station - km * 1000.0;
             return $"K{km}+{meter:000.000}";

@@ -56,6 +56,24 @@ public class BeamCadServiceJobTests
     }
 
     [Fact]
+    public void Station_labels_a_hair_below_a_kilometre_name_the_next_kilometre()
+    {
+        using var drawing = new TestDrawing();
+        File.WriteAllLines(drawing.IcdPath, new[] { "A匝道", "0 0 " + (Math.PI / 2).ToString("R"), "1,1000", "0" });
+        var options = drawing.Options(BeamAction.DrawRoute);
+        options.StationInterval = 0.8;
+        options.DrawStationTicks = false;
+
+        BeamCadService.Run(options).ToList();
+
+        // 1250 steps of 0.8 m add up to a hair below 1000 m.
+        var texts = drawing.Texts(TestDrawing.OutputLayer("桩号核查"));
+        Assert.Contains("K1+000.000", texts);
+        Assert.DoesNotContain("K0+1000.000", texts);
+        Assert.Equal("K1+000.000", BeamWidthResultFormatter.FormatStation(999.9999999));
+    }
+
+    [Fact]
     public void CalculateWidth_draws_control_lines_widths_pier_numbers_and_table()
     {
         using var drawing = new TestDrawing();
