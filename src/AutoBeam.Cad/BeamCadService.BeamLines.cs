@@ -147,7 +147,7 @@ namespace AutoBeam.Cad
                     logs);
             }
 
-            if (areas.Count == 0)
+            if (areas.All(x => x.StartWidenAmount <= 1e-9 && x.EndWidenAmount <= 1e-9))
             {
                 logs.Add(string.Format(
                     "桥梁加宽边线：未发现小于控制最小悬臂 {0:F3}m 的孔侧。 ",

@@ -283,6 +283,9 @@ public class BeamCadServiceJobTests
         Assert.Contains(lines, x => Has(x, 125, -9.5, 150, -9.5));
         Assert.Contains(lines, x => Has(x, 75, 9.125, 75, 9.5));
         Assert.Contains(logs, x => x.StartsWith("第1孔 左侧 悬臂不足：起点1.625m、终点1.625m，控制2.000m，起点加宽0.375m") && x.Contains("加宽面积9.375㎡"));
+        Assert.DoesNotContain(logs, x => x.StartsWith("桥梁加宽边线：未发现"));
+        // Against the default 0.8 m no side falls short.
+        Assert.Contains("桥梁加宽边线：未发现小于控制最小悬臂 0.800m 的孔侧。 ", BeamCadService.Run(drawing.Options(BeamAction.DrawWidenedBridgeEdges)).ToList());
     }
 
     [Fact]
