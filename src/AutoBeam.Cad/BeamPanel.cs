@@ -92,6 +92,7 @@ public sealed class BeamPanel : UserControl
         root.Children.Add(_allowNoRouteFileMode);
         root.Children.Add(_useLayerSelection);
         root.Children.Add(_clearOutputLayers);
+        _clearOutputLayers.Click += (_, _) => _clearRouteOutputLayers.IsChecked = _clearWidthOutputLayers.IsChecked = _clearBeamOutputLayers.IsChecked = _clearOutputLayers.IsChecked;
         root.Children.Add(Label("上面的总开关会同步各功能页清理选项；也可在各页单独控制。"));
         var refresh = Button("刷新当前CAD图层");
         refresh.Click += (_, _) => LoadLayers();
@@ -290,16 +291,12 @@ public sealed class BeamPanel : UserControl
 
     private bool ShouldClear(BeamAction action)
     {
-        if (_clearOutputLayers.IsChecked == true)
-        {
-            return true;
-        }
         return action switch
         {
             BeamAction.DrawRoute => _clearRouteOutputLayers.IsChecked == true,
             BeamAction.CalculateWidth or BeamAction.AnnotateSpanWidths => _clearWidthOutputLayers.IsChecked == true,
             BeamAction.DrawBeams or BeamAction.DrawCantileverLines or BeamAction.RefreshCantileverLines or BeamAction.DrawWidenedBridgeEdges => _clearBeamOutputLayers.IsChecked == true,
-            _ => false
+            _ => _clearOutputLayers.IsChecked == true
         };
     }
 
@@ -395,9 +392,10 @@ public sealed class BeamPanel : UserControl
         try
         {
             var layers = BeamCadService.GetLayerNames().ToArray();
-            Fill(_leftLayer, layers, Preferred(layers, "A匝道-左边线", "左边线"));
-            Fill(_rightLayer, layers, Preferred(layers, "A匝道-右边线", "右边线"));
-            Fill(_spanLayer, layers, Preferred(layers, "A匝道-跨径线", "跨径线"));
+            var routeName = _routeName.Text.Trim();
+            Fill(_leftLayer, layers, Preferred(layers, routeName + "-左边线", "左边线"));
+            Fill(_rightLayer, layers, Preferred(layers, routeName + "-右边线", "右边线"));
+            Fill(_spanLayer, layers, Preferred(layers, routeName + "-跨径线", "跨径线"));
             Fill(_centerLayer, layers, Preferred(layers, "A线设计线", "设计线"));
         }
         catch (Exception ex)
@@ -511,7 +509,7 @@ public sealed class BeamPanel : UserControl
         var current = combo.Text;
         combo.Items.Clear();
         foreach (var layer in layers) combo.Items.Add(layer);
-        combo.Text = layers.Contains(preferred) ? preferred : (string.IsNullOrWhiteSpace(current) ? preferred : current);
+        combo.Text = layers.Contains(current) ? current : layers.Contains(preferred) ? preferred : (string.IsNullOrWhiteSpace(current) ? preferred : current);
     }
 
     private static double Parse(string? text, double defaultValue) => double.TryParse(text, out var value) ? value : defaultValue;
